@@ -1,0 +1,48 @@
+using System;
+
+namespace App.Game
+{
+    /// <summary>
+    /// pads の値。省略は本体向けと子画面のデフォルト、明示は個体指定。
+    /// </summary>
+    public static class PadAssignment
+    {
+        public const string Auto = "auto";
+        public const string None = "none";
+
+        public enum Kind { Auto, None, Pad }
+
+        public readonly struct Resolved
+        {
+            public readonly Kind Kind;
+            /// <summary>Kind.Pad のとき。書かれた値をそのまま返す。</summary>
+            public readonly string Key;
+
+            public Resolved(Kind kind, string key = "")
+            {
+                Kind = kind;
+                Key = key ?? "";
+            }
+        }
+
+        /// <summary>
+        /// isMain は pads 省略時の既定を決める（本体は Auto、子画面は None）。
+        /// 明示されていれば isMain に関係なく書かれた値を解釈する。
+        /// </summary>
+        public static Resolved Resolve(string padValue, bool isMain)
+        {
+            // Empty or whitespace counts as omitted: the main screen gets Auto, a sub-screen gets
+            // None.
+            if (string.IsNullOrWhiteSpace(padValue))
+                return new Resolved(isMain ? Kind.Auto : Kind.None);
+            // Keywords match without regard to case but are not trimmed, so " auto" falls through
+            // to a pad key.
+            if (string.Equals(padValue, Auto, StringComparison.OrdinalIgnoreCase))
+                return new Resolved(Kind.Auto);
+            if (string.Equals(padValue, None, StringComparison.OrdinalIgnoreCase))
+                return new Resolved(Kind.None);
+            // Any other value names a specific pad and is stored trimmed.
+            return new Resolved(Kind.Pad, padValue.Trim());
+        }
+    }
+}
