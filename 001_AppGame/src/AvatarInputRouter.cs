@@ -51,7 +51,7 @@ namespace App.Game
         void Collect(string vrmFileName, bool isMain)
         {
             var resolved = ResolveFor(vrmFileName, isMain);
-            // Only Pad-kind assignments reserve a key. Primary and None never enter the set.
+            // Only Pad-kind assignments reserve a key. Auto and None never enter the set.
             if (resolved.Kind == PadAssignment.Kind.Pad) _reserved.Add(resolved.Key);
         }
 
@@ -74,19 +74,19 @@ namespace App.Game
             if (IsPaused() || IsSuppressed()) return result;
             switch (r.Kind)
             {
-                case PadAssignment.Kind.Primary:
+                case PadAssignment.Kind.Auto:
                 {
-                    // The Primary assignment reads the hub's own state and edges, not a channel
+                    // The Auto assignment reads the hub's own state and edges, not a channel
                     // found by key.
                     var state = _pads.State;
                     result.PadConnected = state.Connected;
                     result.Move = state.Move;
-                    result.JumpHeld = state.IsPressed(LogicalButton.Jump);
-                    result.JumpDown = _pads.Edges.WasPressed(LogicalButton.Jump);
-                    result.RespawnDown = _pads.Edges.WasPressed(LogicalButton.RespawnCue);
-                    // LoadVrm only counts on the frame it is pressed while Modifier is held.
-                    result.LoadVrmDown = state.IsPressed(LogicalButton.Modifier)
-                                      && _pads.Edges.WasPressed(LogicalButton.LoadVrm);
+                    result.JumpHeld = state.IsPressed(LogicalButton.South);
+                    result.JumpDown = _pads.Edges.WasPressed(LogicalButton.South);
+                    result.RespawnDown = _pads.Edges.WasPressed(LogicalButton.Back);
+                    // LoadVrm only counts on the frame East is pressed while Start is held.
+                    result.LoadVrmDown = state.IsPressed(LogicalButton.Start)
+                                      && _pads.Edges.WasPressed(LogicalButton.East);
                     return result;
                 }
                 case PadAssignment.Kind.None:
@@ -99,11 +99,11 @@ namespace App.Game
                     if (channel == null || !channel.State.Connected) return result;
                     result.PadConnected = true;
                     result.Move = channel.State.Move;
-                    result.JumpHeld = channel.State.IsPressed(LogicalButton.Jump);
-                    result.JumpDown = channel.Edges.WasPressed(LogicalButton.Jump);
-                    result.RespawnDown = channel.Edges.WasPressed(LogicalButton.RespawnCue);
-                    result.LoadVrmDown = channel.State.IsPressed(LogicalButton.Modifier)
-                                      && channel.Edges.WasPressed(LogicalButton.LoadVrm);
+                    result.JumpHeld = channel.State.IsPressed(LogicalButton.South);
+                    result.JumpDown = channel.Edges.WasPressed(LogicalButton.South);
+                    result.RespawnDown = channel.Edges.WasPressed(LogicalButton.Back);
+                    result.LoadVrmDown = channel.State.IsPressed(LogicalButton.Start)
+                                      && channel.Edges.WasPressed(LogicalButton.East);
                     return result;
                 }
             }
@@ -117,7 +117,7 @@ namespace App.Game
             if (IsPaused() || IsSuppressed()) return false;
             switch (r.Kind)
             {
-                case PadAssignment.Kind.Primary: return _pads.Edges.WasPressed(b);
+                case PadAssignment.Kind.Auto: return _pads.Edges.WasPressed(b);
                 case PadAssignment.Kind.None: return false;
                 default:
                 {
@@ -134,7 +134,7 @@ namespace App.Game
             if (IsPaused() || IsSuppressed()) return false;
             switch (r.Kind)
             {
-                case PadAssignment.Kind.Primary: return _pads.State.IsPressed(b);
+                case PadAssignment.Kind.Auto: return _pads.State.IsPressed(b);
                 case PadAssignment.Kind.None: return false;
                 default:
                 {

@@ -203,7 +203,7 @@ namespace App.Game
 
             switch (ev.Kind)
             {
-                case MouseEventKind.Down:
+                case MouseEventKind.LeftDown:
                     // UI を閉じたクリックの続きは Up まで飲む
                     if (_swallowUntilUp) return;
 
@@ -240,7 +240,7 @@ namespace App.Game
                     _grabOffset = (Vector2)picked.transform.position - world;
                     break;
 
-                case MouseEventKind.Up:
+                case MouseEventKind.LeftUp:
                     _swallowUntilUp = false;
                     Release();
                     break;

@@ -189,7 +189,7 @@ namespace App.Game
 
             var mode = _settings.hitTestMode == "Bounds"
                        ? HitTestMode.Bounds
-                       : HitTestMode.PassThroughPixel;
+                       : HitTestMode.Opacity;
             _overlay = OverlayWindowService.Create(mode, _settings.monitorIndex, _settings.multiMonitor);
             // Without an overlay window nothing else can work, so the component disables itself
             // and the rest of Awake is skipped.

@@ -291,7 +291,7 @@ namespace App.Game
                 // The delay is held to 0.5 to 120 seconds whatever the settings hold.
                 c.Anim.Fidgets.SetDelay(Mathf.Clamp(_settings.fidgetDelaySeconds, 0.5f, 120f));
                 c.Anim.Fidgets.FacingPolicy = Enum.TryParse(_settings.fidgetFacing, true, out IdleFidgetDirector.FacingPolicyKind fp)
-                    ? fp : IdleFidgetDirector.FacingPolicyKind.Continue;
+                    ? fp : IdleFidgetDirector.FacingPolicyKind.Keep;
                 c.Anim.Postures.Enabled = _settings.posturesEnabled;
                 c.Anim.Postures.ApplyDisabled(_settings.disabledPostures);
             }

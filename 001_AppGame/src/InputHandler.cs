@@ -73,11 +73,11 @@ namespace App.Game
             var padInput = new GameInput
             {
                 Move = pad.Move,
-                JumpHeld = pad.IsPressed(LogicalButton.PrimaryAction),
-                JumpDown = _pads.Edges.WasPressed(LogicalButton.PrimaryAction),
+                JumpHeld = pad.IsPressed(LogicalButton.South),
+                JumpDown = _pads.Edges.WasPressed(LogicalButton.South),
                 RespawnDown = _pads.Edges.WasPressed(LogicalButton.Back),
                 LoadVrmDown = pad.IsPressed(LogicalButton.Start) &&
-                              _pads.Edges.WasPressed(LogicalButton.Secondary),
+                              _pads.Edges.WasPressed(LogicalButton.East),
                 PadConnected = pad.Connected,
             };
 

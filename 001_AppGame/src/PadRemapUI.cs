@@ -15,18 +15,18 @@ namespace App.Game
         /// <summary>ウィザードで割り当てる論理ボタンと、画面に出す名前。</summary>
         private static readonly (LogicalButton Button, string Label)[] Sequence =
         {
-            (LogicalButton.PrimaryAction, "ジャンプ（下のボタン / × / A）"),
-            (LogicalButton.Secondary, "右のボタン（○ / B）"),
-            (LogicalButton.Tertiary, "左のボタン（□ / X）"),
-            (LogicalButton.Quaternary, "上のボタン（△ / Y）"),
+            (LogicalButton.South, "ジャンプ（下のボタン / × / A）"),
+            (LogicalButton.East, "右のボタン（○ / B）"),
+            (LogicalButton.West, "左のボタン（□ / X）"),
+            (LogicalButton.North, "上のボタン（△ / Y）"),
             (LogicalButton.Back, "リスポーン（SELECT / BACK / SHARE）"),
             (LogicalButton.Start, "スタート（START / OPTIONS）"),
-            (LogicalButton.LeftShoulder, "L1 / LB"),
-            (LogicalButton.RightShoulder, "R1 / RB"),
-            (LogicalButton.LeftTrigger, "L2 / LT"),
-            (LogicalButton.RightTrigger, "R2 / RT"),
-            (LogicalButton.LeftStickButton, "左スティック押し込み（L3）"),
-            (LogicalButton.RightStickButton, "右スティック押し込み（R3）"),
+            (LogicalButton.L1, "L1 / LB"),
+            (LogicalButton.R1, "R1 / RB"),
+            (LogicalButton.L2, "L2 / LT"),
+            (LogicalButton.R2, "R2 / RT"),
+            (LogicalButton.L3, "左スティック押し込み（L3）"),
+            (LogicalButton.R3, "右スティック押し込み（R3）"),
         };
 
         /// <summary>

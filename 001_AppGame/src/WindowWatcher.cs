@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using App.Domain;
 using App.Infrastructure.Win32;
 using UnityEngine;
-
+using Debug = UnityEngine.Debug;
 
 namespace App.Game
 {
@@ -111,7 +111,7 @@ namespace App.Game
 
             var samples = _useA ? _bufferA : _bufferB;
             RectI clip = ClipRect.IsEmpty ? _screen.MonitorRect : ClipRect;
-            _enumerator.Snapshot(ref clip, _filter, samples);
+            _enumerator.Snapshot(in clip, _filter, samples);
 
             if (_enumerator.LastElapsedMs > SnapshotBudgetMs)
             {

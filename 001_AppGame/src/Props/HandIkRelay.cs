@@ -81,9 +81,8 @@ namespace App.Game.Props
 
         private void Apply(AvatarIKGoal goal, AvatarIKHint hint)
         {
-            bool got = Source != null && Source.TryGetHandGoal(goal,
-                out var pos, out var rot, out var hintPos, out var pw, out var rw, out var hw);
-            if (!got)
+            if (Source == null || !Source.TryGetHandGoal(goal,
+                out var pos, out var rot, out var hintPos, out var pw, out var rw, out var hw))
             {
                 // 受け取った IK 目標が無ければ明示的に重みを 0 に戻す
                 _animator.SetIKPositionWeight(goal, 0f);

@@ -36,10 +36,10 @@ namespace App.Infrastructure.Input
                 if (lb.HasValue) { bits |= 1u << (int)lb.Value; }
             }
             // 十文字も合わせて拾う（機種によって HID でボタン扱いのことがある）。
-            if (dpad.y > 0.5f) { bits |= 1u << (int)LogicalButton.Pad_Up; }
-            if (dpad.y < -0.5f) { bits |= 1u << (int)LogicalButton.Pad_Down; }
-            if (dpad.x < -0.5f) { bits |= 1u << (int)LogicalButton.Pad_Left; }
-            if (dpad.x > 0.5f) { bits |= 1u << (int)LogicalButton.Pad_Right; }
+            if (dpad.y > 0.5f) { bits |= 1u << (int)LogicalButton.DPadUp; }
+            if (dpad.y < -0.5f) { bits |= 1u << (int)LogicalButton.DPadDown; }
+            if (dpad.x < -0.5f) { bits |= 1u << (int)LogicalButton.DPadLeft; }
+            if (dpad.x > 0.5f) { bits |= 1u << (int)LogicalButton.DPadRight; }
             state.Buttons = bits;
 
             state.LeftTrigger = Mathf.Clamp01(raw.LeftTrigger);

@@ -244,7 +244,7 @@ namespace App.Infrastructure.Input
             if (_inputReportLength <= 0) return false;
 
             // バリュー能力
-            var values = new NativeMethods.HIDP_VALUE_CAPS[Math.Max(caps.NumberInputValueCaps, 1)];
+            var values = new NativeMethods.HIDP_VALUE_CAPS[Math.Max((int)caps.NumberInputValueCaps, 1)];
             ushort n = caps.NumberInputValueCaps;
             if (NativeMethods.HidP_GetValueCaps(NativeMethods.HidP_Input, values, ref n, _preparsed) != NativeMethods.HIDP_STATUS_SUCCESS)
                 return false;
@@ -277,7 +277,7 @@ namespace App.Infrastructure.Input
             }
 
             // ボタン数はButtonCapsから取る
-            var btns = new NativeMethods.HIDP_BUTTON_CAPS[Math.Max(caps.NumberInputButtonCaps, 1)];
+            var btns = new NativeMethods.HIDP_BUTTON_CAPS[Math.Max((int)caps.NumberInputButtonCaps, 1)];
             ushort bn = caps.NumberInputButtonCaps;
             if (NativeMethods.HidP_GetButtonCaps(NativeMethods.HidP_Input, btns, ref bn, _preparsed) == NativeMethods.HIDP_STATUS_SUCCESS)
             {
