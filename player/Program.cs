@@ -14,6 +14,8 @@ static class Program
     {
         string[] layers = { "Player", "Platform", "Floor", "Wall", "Avatar" };
         for (int i = 0; i < layers.Length; i++) LayerMask.SetLayerName(8 + i, layers[i]);
+        // プロジェクト設定の Fixed Timestep（PlayerTuning の「120Hz で 1 ステップ 21px」）
+        Time.fixedDeltaTime = 1f / 120f;
 
         var camGo = new GameObject("Main Camera") { tag = "MainCamera" };
         camGo.transform.position = new Vector3(0f, 0f, -10f);
@@ -71,6 +73,8 @@ static class Program
         var states = new List<(string, string)> { ("Idle", "Idle"), ("Run", ""), ("Walk", ""), ("Jump", ""), ("Fall", ""), ("Land", ""), (AvatarAnimator.SitState, "Idle") };
         states.AddRange(IdlePostureDirector.Table.Select(e => (e.Name, AvatarAnimator.IdleTag)));
         states.AddRange(IdleFidgetDirector.Table.Select(e => (e.Name, AvatarAnimator.FidgetTag)));
-        return new RuntimeAnimatorController(parameters, new[] { "Base Layer", PropRig.GripLayerName, PropRig.LeftGripLayerName }, states.ToArray());
+        // Props/*/prop.json の動作・構えのステート
+        states.AddRange(new[] { "KesaGiri", "Iai", "KatanaStance", "BowAim", "BowShot" }.Select(n => (n, "")));
+        return new RuntimeAnimatorController(parameters, new[] { "Base Layer", PropRig.GripLayerName, PropRig.LeftGripLayerName, "PropMotion", "PropStance" }, states.ToArray());
     }
 }
