@@ -186,12 +186,12 @@ namespace App.Game
             while (_messages.TryDequeueMouse(out ev))
                 Handle(in ev);
 
-            // forced 中の右の Up を取りこぼしたときの救済
-            if (_swallowUntilUp && !WindowMessageSource.IsButtonDown(rightButton: true))
+            // forced 中の左の Up を取りこぼしたときの救済
+            if (_swallowUntilUp && !WindowMessageSource.IsButtonDown(rightButton: false))
                 _swallowUntilUp = false;
 
-            // ドラッグ中に外で右が離されたら、キャプチャが残らないよう畳んでから離脱する
-            if ((_pressed || IsDragging) && !WindowMessageSource.IsButtonDown(rightButton: true))
+            // ドラッグ中に外で左が離されたら、キャプチャが残らないよう畳んでから離脱する
+            if ((_pressed || IsDragging) && !WindowMessageSource.IsButtonDown(rightButton: false))
                 Release();
             else if (_pressed || IsDragging)
                 Drag();

@@ -75,7 +75,7 @@ namespace App.Game
             _timeSinceJumpInput = float.MaxValue;
             _jumpInputPending = false;
             _jumpHeld = false;
-            _cutApplied = false;
+            _cutApplied = true;   // 跳んでいない＝打ち切るジャンプは無い（投げの上昇を切らない）
             // After Reset a jump is allowed as soon as the player is grounded, with no buffered
             // press or coyote time.
             _airborneSinceJump = true;
