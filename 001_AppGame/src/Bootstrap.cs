@@ -555,6 +555,8 @@ namespace App.Game
                                   $"monitor={_screen.MonitorRect}  workArea={_screen.WorkAreaRect}");
 
             // 埋没テスト用の配置。指定した screenX の床（ワークエリア下端）に立たせる
+            // 床のコライダーは初回の再計算が反映されてから出来る。先に置くと長いフレームの間に床を抜けて落ちる
+            while (_buriedTestX >= 0 && _watcher.RebuildCount == 0) yield return null;
             if (_buriedTestX >= 0 && _player != null)
             {
                 var w = _screen.ToWorld(_buriedTestX, _bounds.WorkAreaBottom);

@@ -14,7 +14,6 @@ namespace UnityEngine
         public string tag { get => go.tag; set => go.tag = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => go.GetComponentsInChildren(includeInactive, result);
@@ -98,14 +97,6 @@ namespace UnityEngine
             EngineLoop.coroutines.Add(c);
             c.Step();
             return c;
-        }
-
-        public void StopCoroutine(Coroutine routine) => routine?.Stop();
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in routines.ToArray())
-                if (c.Root == routine) c.Stop();
         }
 
         public void StopAllCoroutines()

@@ -21,7 +21,6 @@ namespace UnityEngine
 
         readonly MonoBehaviour _owner;
         readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
-        internal readonly IEnumerator Root;
         internal bool done;
         internal Wait wait;
         internal int frame;
@@ -31,7 +30,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             _owner = owner;
-            Root = routine;
             _stack.Push(routine);
         }
 

@@ -10,8 +10,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -45,7 +43,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        Component AddComponent(Type type)
         {
             foreach (RequireComponent r in type.GetCustomAttributes<RequireComponent>(true))
                 foreach (Type t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
@@ -66,7 +64,7 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
+        Component GetComponent(Type type)
         {
             foreach (Component c in components)
                 if (type.IsInstanceOfType(c)) return c;

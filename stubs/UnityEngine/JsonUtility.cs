@@ -32,8 +32,6 @@ namespace UnityEngine
                 if (doc.RootElement.ValueKind == JsonValueKind.Object) ReadFields(doc.RootElement, obj);
         }
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return "";

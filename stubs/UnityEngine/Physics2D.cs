@@ -160,16 +160,19 @@ namespace UnityEngine
                 _obstacles.Clear();
                 foreach (var c in Colliders)
                     if (c.isActiveAndEnabled && !c.isTrigger && c.Body == null && c.Segs.Count > 0 && Touches(c, lo, hi)) _obstacles.Add(c);
-                // Push out of solid colliders the body already overlaps (one-way ones let it be).
+                // Push out of solid colliders the body already overlaps; one-way ones only when it was
+                // put just on top (within 0.02) and is not rising, and otherwise let it be.
                 foreach (var c in _obstacles)
                 {
-                    if (c.OneWayCos != null) continue;
+                    float? way = c.OneWayCos;
+                    if (way != null && d.y > 0f) continue;
                     foreach (var q in c.Segs)
                         for (int i = 0; i < _mine.Count; i++)
                         {
                             float dist = SegDist(_mine[i].a, _mine[i].b, q.a, q.b, out Vector2 cp, out Vector2 cq), r = _mine[i].r + q.r;
-                            if (dist >= r - 1e-4f) continue;
+                            if (dist >= r - (way == null ? 1e-4f : 0f)) continue;
                             Vector2 n = dist > 1e-6f ? (cp - cq) / dist : Vector2.up;
+                            if (way != null && (n.y < way.Value || r - dist > 0.02f)) continue;
                             Translate(n * (r + Skin - dist), ref moved);
                         }
                 }

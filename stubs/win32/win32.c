@@ -1005,7 +1005,9 @@ static void reglog(const char *fmt, const char *a, const char *b, const char *c)
 {
     char p[1024];
     const char *home = getenv("HOME");
-    snprintf(p, sizeof p, "%s/.config", home ? home : "/tmp");
+    snprintf(p, sizeof p, "%s", home ? home : "/tmp");
+    mkdir(p, 0755);                   // HOME may not exist yet (the registry always does)
+    strcat(p, "/.config");
     mkdir(p, 0755);
     strcat(p, "/win32-stand-in");
     mkdir(p, 0755);
