@@ -9,18 +9,11 @@ namespace App.Tests
 {
     public class AvatarJobTests
     {
-        static string Vrm(string dir, string name)
-        {
-            string path = Path.Combine(dir, name + ".vrm");
-            TestGlb.WriteVrm(path, name);
-            return path;
-        }
-
         [Fact]
         public void VrmSelfTestLoadsEachGeneratedVrm()
         {
             string dir = PlayerRun.NewDir("vrm");
-            string log = PlayerRun.Run(dir, PlayerRun.Desktop, 40, "-selftest-vrm", Vrm(dir, "Alice") + ";" + Vrm(dir, "Bob"));
+            string log = PlayerRun.Run(dir, PlayerRun.Desktop, 40, "-selftest-vrm", PlayerRun.Vrm(dir, "Alice") + ";" + PlayerRun.Vrm(dir, "Bob"));
 
             Assert.Matches(@"\[VRM\] 身長 1\.400 m \(BakeMesh, \d+ フレーム待機\) -> 1\.600 u \(160 px\)", log);
             Assert.Matches(@"\[VRMTest\] Alice\.vrm: .* ピンク\(シェーダ欠損\)=0 humanoid=True .*name='Alice'", log);
@@ -33,7 +26,7 @@ namespace App.Tests
         public void AnimSelfTestBindsTheAnimatorAndRunsEveryStep()
         {
             string dir = PlayerRun.NewDir("anim");
-            string log = PlayerRun.Run(dir, PlayerRun.Desktop, 30, "-selftest-anim", Vrm(dir, "Alice"));
+            string log = PlayerRun.Run(dir, PlayerRun.Desktop, 30, "-selftest-anim", PlayerRun.Vrm(dir, "Alice"));
 
             // 状態の判定は Animator のステートマシン次第（代役には無い）なので、繋がって全段を回したことだけを見る
             Assert.Matches(@"\[Anim\] bound\. controller='[^']*' isHuman=True params=11", log);
@@ -47,7 +40,7 @@ namespace App.Tests
         {
             string dir = PlayerRun.NewDir("sit");
             // 先頭の .vrm がメインのアバター（-option の後ろに置くと値として飲まれる）
-            string log = PlayerRun.Run(dir, PlayerRun.Desktop, 40, Vrm(dir, "Alice"), "-selftest-sit");
+            string log = PlayerRun.Run(dir, PlayerRun.Desktop, 40, PlayerRun.Vrm(dir, "Alice"), "-selftest-sit");
 
             Assert.Contains("[Chair] 用意した", log);
             foreach (string ok in new[] { "下 2 回で座る", "正面を向いている", "床では椅子が出る (椅子=出た)", "椅子の座面ぶん見た目を持ち上げている",
@@ -62,7 +55,7 @@ namespace App.Tests
         public void CommandLineVrmIsTheMainAvatarAndASecondLaunchAddsACompanion()
         {
             string dir = PlayerRun.NewDir("companion");
-            string alice = Vrm(dir, "Alice"), bob = Vrm(dir, "Bob");
+            string alice = PlayerRun.Vrm(dir, "Alice"), bob = PlayerRun.Vrm(dir, "Bob");
             var clock = Stopwatch.StartNew();
             var first = Task.Run(() => PlayerRun.Run(dir, PlayerRun.Desktop, 60, alice));
             // 一つ目が二重起動の判定を済ませると .vrm の関連付けをレジストリへ書く
@@ -72,8 +65,7 @@ namespace App.Tests
             string second = PlayerRun.Run(dir, PlayerRun.Desktop, 30, bob);
             // 受け渡しのあと 5 秒以上おいて一つ目を終了ホットキーで閉じる（時刻は一つ目の起動から）
             int t = (int)clock.Elapsed.TotalSeconds + 6;
-            File.AppendAllText(Path.Combine(dir, "desktop.txt"),
-                $"at {t} key down CONTROL\nat {t} key down SHIFT\nat {t} key down MENU\nat {t}.2 key down Q\n");
+            File.AppendAllText(Path.Combine(dir, "desktop.txt"), PlayerRun.QuitAt(t));
             string log = first.Result;
 
             Assert.Contains("[Boot] 起動引数の VRM を使う（関連付け起動）: " + alice, log);

@@ -19,10 +19,7 @@ namespace App.Tests
     {
         static GameTests()
         {
-            // 起動側が決めるレイヤ表の代わり。
-            string[] names = { "Player", "Platform", "Floor", "Wall", "Avatar" };
-            for (int i = 0; i < names.Length; i++)
-                if (LayerMask.NameToLayer(names[i]) < 0) LayerMask.SetLayerName(8 + i, names[i]);
+            Layers.Ensure();
         }
 
         static ScreenMapper Screen()

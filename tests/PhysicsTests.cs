@@ -12,10 +12,7 @@ namespace App.Tests
 
         static PhysicsTests()
         {
-            // 起動側が決めるレイヤ表の代わり。
-            string[] names = { "Player", "Platform", "Floor", "Wall", "Avatar" };
-            for (int i = 0; i < names.Length; i++)
-                if (LayerMask.NameToLayer(names[i]) < 0) LayerMask.SetLayerName(8 + i, names[i]);
+            Layers.Ensure();
         }
 
         // PlatformColliderManager と同じ設定の辺

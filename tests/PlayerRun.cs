@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace App.Tests
 {
@@ -18,6 +21,10 @@ window 0x20010 0 1040 1920 1080 Shell_TrayWnd explorer.exe """" topmost
 window 0x30020 300 420 1100 900 Notepad notepad.exe memo
 window 0x30030 1000 250 1700 800 CabinetWClass explorer.exe Documents
 ";
+
+        /// <summary>seconds 秒目に終了ホットキー（Ctrl+Shift+Alt+Q）を押す行。</summary>
+        public static string QuitAt(int seconds) =>
+            $"at {seconds} key down CONTROL\nat {seconds} key down SHIFT\nat {seconds} key down MENU\nat {seconds}.2 key down Q\n";
 
         /// <summary>テストごとの作業フォルダ（HOME と .vrm の置き場）。</summary>
         public static string NewDir(string name)
@@ -61,5 +68,17 @@ window 0x30030 1000 250 1700 800 CabinetWClass explorer.exe Documents
             p.WaitForExit();
             lock (log) return log.ToString();
         }
+
+        /// <summary>dir/name.vrm にテスト用の VRM を書き、その経路を返す。</summary>
+        public static string Vrm(string dir, string name = "TestAvatar")
+        {
+            string path = Path.Combine(dir, name + ".vrm");
+            TestGlb.WriteVrm(path, name);
+            return path;
+        }
+
+        /// <summary>ログで pattern に合うところごとに、1 つ目のグループを数として読む。</summary>
+        public static float[] Numbers(string log, string pattern) =>
+            Regex.Matches(log, pattern).Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
     }
 }

@@ -1,6 +1,3 @@
-using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace App.Tests
@@ -8,21 +5,6 @@ namespace App.Tests
     /// 小道具・矢・斬撃・パッドのジョブ。
     public class PropJobTests
     {
-        const string Quit = @"
-at 9 key down CONTROL
-at 9 key down SHIFT
-at 9 key down MENU
-at 9.2 key down Q
-";
-
-        /// 既定の小道具（刀）を持つ VRM を作り、その経路を返す。
-        static string Vrm(string dir)
-        {
-            string path = Path.Combine(dir, "test.vrm");
-            TestGlb.WriteVrm(path);
-            return path;
-        }
-
         [Fact]
         public void ArrowSelfTestPasses()
         {
@@ -55,9 +37,9 @@ at 9.2 key down Q
 pad 0
 at 4 pad 0 lx 30000
 at 7 pad 0 lx 0
-" + Quit, 30);
+" + PlayerRun.QuitAt(9), 30);
             // 毎秒の状態行の最後の位置が、出発点 x=0 から右へ動いている
-            var x = Regex.Matches(log, @"pad=True .* pos=\((-?[\d.]+),").Select(m => float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+            var x = PlayerRun.Numbers(log, @"pad=True .* pos=\((-?[\d.]+),");
             Assert.NotEmpty(x);
             Assert.True(x[^1] > 1f, log);
         }
@@ -71,7 +53,7 @@ at 6 key down F5
 at 6.3 key up F5
 at 7.5 key down F5
 at 7.8 key up F5
-" + Quit, 30, Vrm(dir));
+" + PlayerRun.QuitAt(9), 30, PlayerRun.Vrm(dir));
             Assert.Contains("[Prop] 取り付け完了 'katana'", log);
             Assert.Contains("[Boot] 小道具 'katana' の定義を読み直した", log);
         }
@@ -87,7 +69,7 @@ at 6 pad 0 buttons 0x4000
 at 6.3 pad 0 buttons 0
 at 7.5 pad 0 buttons 0x4000
 at 7.8 pad 0 buttons 0
-" + Quit, 30, Vrm(dir));
+" + PlayerRun.QuitAt(9), 30, PlayerRun.Vrm(dir));
             Assert.Contains("[Boot] 割り当て: 抜刀・納刀 = パッド West", log);
             Assert.Contains("[Boot] 小道具の動作 'draw' -> Drawing", log);
         }

@@ -170,6 +170,15 @@ namespace App.Tests
         }
 
         [Fact]
+        public void GrabResetDoesNotCutTheThrow()
+        {
+            var g = new JumpGate();
+            g.Reset();
+            g.Tick(0.02f, false, false, false);
+            Assert.False(g.ShouldCutJump(5f));
+        }
+
+        [Fact]
         public void PadAssignmentParsing()
         {
             Assert.Equal(PadAssignment.Kind.Auto, PadAssignment.Resolve(" ", true).Kind);

@@ -7,12 +7,7 @@ namespace App.Tests
         [Fact]
         public void StartsAndQuitsOnTheQuitHotkey()
         {
-            string log = PlayerRun.Run(PlayerRun.NewDir("start"), PlayerRun.Desktop + @"
-at 4 key down CONTROL
-at 4 key down SHIFT
-at 4 key down MENU
-at 4.2 key down Q
-", 30);
+            string log = PlayerRun.Run(PlayerRun.NewDir("start"), PlayerRun.Desktop + PlayerRun.QuitAt(4), 30);
 
             Assert.Contains("[Boot] ready.", log);
             Assert.Contains("[Cloak] 表示する", log);

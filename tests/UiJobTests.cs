@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
-using App.Game;
 using Xunit;
 
 namespace App.Tests
@@ -15,19 +14,9 @@ at 5 mouse move 960 340
 at 5.5 mouse down right
 at 5.7 mouse up right
 ";
-        const string Quit = @"
-at 9 key down CONTROL
-at 9 key down SHIFT
-at 9 key down MENU
-at 9.2 key down Q
-";
 
         static string Run(string dir, string input)
-        {
-            string vrm = Path.Combine(dir, "a.vrm");
-            if (!File.Exists(vrm)) TestGlb.WriteVrm(vrm);
-            return PlayerRun.Run(dir, PlayerRun.Desktop + input, 20, vrm);
-        }
+            => PlayerRun.Run(dir, PlayerRun.Desktop + input, 20, PlayerRun.Vrm(dir));
 
         static string Settings(string dir)
             => File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "home"), "settings.json", SearchOption.AllDirectories)[0]);
@@ -61,7 +50,7 @@ at 7.9 mouse move 900 465
 at 8.1 mouse down left
 at 8.3 mouse move 940 465
 at 8.5 mouse up left
-" + Quit);
+" + PlayerRun.QuitAt(9));
             Assert.Contains("[Boot] global command: Quit", log);
             Assert.Contains("\"fidgetDelaySeconds\": 16,", Settings(dir));
         }
@@ -80,11 +69,11 @@ at 7.6 mouse down left
 at 7.9 mouse move 700 200
 at 8.2 mouse move 500 300
 at 8.6 mouse up left
-" + Quit);
+" + PlayerRun.QuitAt(9));
             Assert.Contains("[Block] question を追加した", log);
             Assert.Matches("\"kind\": \"question\",\\s*\"x\": 500,\\s*\"y\": 396", Settings(dir));
 
-            log = Run(dir, "at 5 key down CONTROL\nat 5 key down SHIFT\nat 5 key down MENU\nat 5.2 key down Q\n");
+            log = Run(dir, PlayerRun.QuitAt(5));
             Assert.Contains("[Block] 1 個を配置した", log);
         }
 
@@ -95,21 +84,12 @@ at 8.6 mouse up left
             string input = "at 5 mouse move 960 340\nat 5.3 mouse down left\n";
             for (int i = 1; i <= 13; i++)
                 input += string.Format(CultureInfo.InvariantCulture, "at {0:F2} mouse move 960 {1}\n", 5.5 + i * 0.02, 340 - 20 * i);
-            string log = Run(PlayerRun.NewDir("ui-drag"), input + "at 5.76 mouse up left\n" + Quit);
+            string log = Run(PlayerRun.NewDir("ui-drag"), input + "at 5.76 mouse up left\n" + PlayerRun.QuitAt(9));
 
             // 床から 2 u 以上運ばれ、離されて落ちて着地した
             Match m = Regex.Match(log, @"\[Jump\] 到達高さ ([\d.]+) u");
             Assert.True(m.Success, log);
             Assert.True(float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) > 2f, m.Value);
-        }
-
-        [Fact]
-        public void GrabResetDoesNotCutTheThrow()
-        {
-            var g = new JumpGate();
-            g.Reset();
-            g.Tick(0.02f, false, false, false);
-            Assert.False(g.ShouldCutJump(5f));
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Animator and the humanoid types. Parameters, layer weights, played states, IK goals and poses are stored; no state machine, clip or IK solver runs.
+// Stand-in for the Unity engine: Animator and the humanoid types. Layer weights, played states, IK goals and poses are stored (parameter values, IK weights and hints are taken and dropped: nothing reads them); no state machine, clip or IK solver runs.
 using System;
 using System.Collections.Generic;
 
@@ -11,8 +11,8 @@ namespace UnityEngine
         LeftToes, RightToes, UpperChest,
     }
     public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
-    public enum AvatarIKHint { LeftKnee, RightKnee, LeftElbow, RightElbow }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AvatarIKHint { LeftElbow = 2, RightElbow = 3 }
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
 
     public class AnimatorControllerParameter
     {
@@ -52,13 +52,11 @@ namespace UnityEngine
     {
         RuntimeAnimatorController _controller;
         Avatar _avatar;
-        readonly Dictionary<int, float> _values = new();
         float[] _weights = Array.Empty<float>();
         AnimatorStateInfo[] _states = Array.Empty<AnimatorStateInfo>();
         readonly Dictionary<HumanBodyBones, Transform> _bones = new();
-        readonly Vector3[] _ikPos = new Vector3[4], _hintPos = new Vector3[4];
+        readonly Vector3[] _ikPos = new Vector3[4];
         readonly Quaternion[] _ikRot = { Quaternion.identity, Quaternion.identity, Quaternion.identity, Quaternion.identity };
-        readonly float[] _ikPosWeight = new float[4], _ikRotWeight = new float[4], _hintWeight = new float[4];
 
         // FNV-1a of the name.
         public static int StringToHash(string name)
@@ -74,7 +72,6 @@ namespace UnityEngine
             set
             {
                 _controller = value;
-                _values.Clear();
                 int n = value != null ? value.layers.Length : 0;
                 _weights = new float[n];
                 _states = new AnimatorStateInfo[n];
@@ -93,12 +90,9 @@ namespace UnityEngine
         public AnimatorControllerParameter[] parameters => _controller != null ? (AnimatorControllerParameter[])_controller.parameters.Clone() : Array.Empty<AnimatorControllerParameter>();
         public int parameterCount => _controller != null ? _controller.parameters.Length : 0;
 
-        public void SetFloat(int id, float value) => _values[id] = value;
-        public void SetBool(int id, bool value) => _values[id] = value ? 1f : 0f;
-        public void SetInteger(int id, int value) => _values[id] = value;
-        public float GetFloat(int id) => _values.TryGetValue(id, out var v) ? v : 0f;
-        public bool GetBool(int id) => GetFloat(id) != 0f;
-        public int GetInteger(int id) => (int)GetFloat(id);
+        public void SetFloat(int id, float value) { }
+        public void SetBool(int id, bool value) { }
+        public void SetInteger(int id, int value) { }
 
         public int GetLayerIndex(string layerName) => _controller != null ? Array.IndexOf(_controller.layers, layerName) : -1;
         public float GetLayerWeight(int layerIndex) => layerIndex >= 0 && layerIndex < _weights.Length ? _weights[layerIndex] : 0f;
@@ -146,10 +140,10 @@ namespace UnityEngine
         public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) => _ikRot[(int)goal] = goalRotation;
         public Vector3 GetIKPosition(AvatarIKGoal goal) => _ikPos[(int)goal];
         public Quaternion GetIKRotation(AvatarIKGoal goal) => _ikRot[(int)goal];
-        public void SetIKPositionWeight(AvatarIKGoal goal, float value) => _ikPosWeight[(int)goal] = value;
-        public void SetIKRotationWeight(AvatarIKGoal goal, float value) => _ikRotWeight[(int)goal] = value;
-        public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) => _hintPos[(int)hint] = hintPosition;
-        public void SetIKHintPositionWeight(AvatarIKHint hint, float value) => _hintWeight[(int)hint] = value;
+        public void SetIKPositionWeight(AvatarIKGoal goal, float value) { }
+        public void SetIKRotationWeight(AvatarIKGoal goal, float value) { }
+        public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) { }
+        public void SetIKHintPositionWeight(AvatarIKHint hint, float value) { }
     }
 
     public class Avatar : Object

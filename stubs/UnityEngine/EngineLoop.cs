@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace UnityEngine
@@ -22,7 +21,6 @@ namespace UnityEngine
             "OnGUI", "OnDisable", "OnDestroy", "OnApplicationQuit", "OnAnimatorIK" };
         static readonly Dictionary<Type, MethodInfo[]> Cache = new Dictionary<Type, MethodInfo[]>();
         static double s_fixedBehind;
-        static bool s_noPump;
 
         // messages found by reflection (private or public), cached per type
         internal static Delegate[] MessagesOf(MonoBehaviour mb)
@@ -123,7 +121,7 @@ namespace UnityEngine
 
             UnityEngine.InputSystem.Keyboard.EngineFrame();
             Event.EngineFrame();
-            Pump();
+            EngineUser32.Pump();
 
             Starts();
             s_fixedBehind += Time.dt;
@@ -189,27 +187,6 @@ namespace UnityEngine
                 if (!g.destroyed && g.transform.parent is null) Object.DestroyImmediate(g);
             pendingDestroy.Clear();
             Application.quitRequested = false;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        struct MSG { public IntPtr hwnd; public uint message; public UIntPtr wParam; public IntPtr lParam; public uint time; public int x, y; }
-
-        [DllImport("user32.dll")] static extern bool PeekMessageW(out MSG msg, IntPtr hwnd, uint min, uint max, uint remove);
-        [DllImport("user32.dll")] static extern bool TranslateMessage(ref MSG msg);
-        [DllImport("user32.dll")] static extern IntPtr DispatchMessageW(ref MSG msg);
-
-        static void Pump()
-        {
-            if (s_noPump) return;
-            try
-            {
-                while (PeekMessageW(out MSG m, IntPtr.Zero, 0, 0, 1))
-                {
-                    TranslateMessage(ref m);
-                    DispatchMessageW(ref m);
-                }
-            }
-            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { s_noPump = true; }
         }
     }
 }

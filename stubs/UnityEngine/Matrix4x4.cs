@@ -15,8 +15,6 @@ namespace UnityEngine
             set { fixed (float* p = &m00) p[row + col * 4] = value; }
         }
 
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new Matrix4x4();

@@ -55,7 +55,7 @@ namespace UnityEngine
             {
                 if (!c.isActiveAndEnabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 var segs = c.Segs;
-                if (point.x < c.Min.x || point.y < c.Min.y || point.x > c.Max.x || point.y > c.Max.y) continue;
+                if (!Touches(c, point, point)) continue;
                 if (c.Inside(point)) return c;
                 foreach (var g in segs)
                     if (g.r > 0f && SegDist(point, point, g.a, g.b, out _, out _) <= g.r) return c;
@@ -69,7 +69,7 @@ namespace UnityEngine
             Vector2 dir = direction.normalized, d = dir * distance;
             var best = new RaycastHit2D();
             float tBest = float.MaxValue;
-            Box(d, out Vector2 lo, out Vector2 hi);
+            Box(_mine, d, out Vector2 lo, out Vector2 hi);
             foreach (var c in Colliders)
             {
                 if (!c.isActiveAndEnabled || (mask & (1 << c.gameObject.layer)) == 0) continue;
@@ -99,12 +99,12 @@ namespace UnityEngine
             return c.Inside(_mine[0].a) || quad != null && InQuad(c.Segs[0].a, quad[0], quad[1], quad[2], quad[3]);
         }
 
-        // Box around _mine at its start and moved by d.
-        static void Box(Vector2 d, out Vector2 lo, out Vector2 hi)
+        // Box around segs at their start and moved by d.
+        internal static void Box(List<Seg> segs, Vector2 d, out Vector2 lo, out Vector2 hi)
         {
             lo = new Vector2(float.MaxValue, float.MaxValue);
             hi = -lo;
-            foreach (var g in _mine)
+            foreach (var g in segs)
             {
                 lo = new Vector2(Mathf.Min(lo.x, Mathf.Min(g.a.x, g.b.x) - g.r + Mathf.Min(d.x, 0f)), Mathf.Min(lo.y, Mathf.Min(g.a.y, g.b.y) - g.r + Mathf.Min(d.y, 0f)));
                 hi = new Vector2(Mathf.Max(hi.x, Mathf.Max(g.a.x, g.b.x) + g.r + Mathf.Max(d.x, 0f)), Mathf.Max(hi.y, Mathf.Max(g.a.y, g.b.y) + g.r + Mathf.Max(d.y, 0f)));
@@ -154,7 +154,7 @@ namespace UnityEngine
             if (_mine.Count > 0)
             {
                 // Only colliders near the whole move (with room for pushing out) are looked at.
-                Box(d, out Vector2 lo, out Vector2 hi);
+                Box(_mine, d, out Vector2 lo, out Vector2 hi);
                 lo -= Vector2.one;
                 hi += Vector2.one;
                 _obstacles.Clear();

@@ -97,13 +97,7 @@ namespace UnityEngine
             _key = key;
             _segs.Clear();
             Shape(transform.localToWorldMatrix, _segs);
-            Min = new Vector2(float.MaxValue, float.MaxValue);
-            Max = -Min;
-            foreach (var g in _segs)
-            {
-                Min = new Vector2(Mathf.Min(Min.x, Mathf.Min(g.a.x, g.b.x) - g.r), Mathf.Min(Min.y, Mathf.Min(g.a.y, g.b.y) - g.r));
-                Max = new Vector2(Mathf.Max(Max.x, Mathf.Max(g.a.x, g.b.x) + g.r), Mathf.Max(Max.y, Mathf.Max(g.a.y, g.b.y) + g.r));
-            }
+            Physics2D.Box(_segs, Vector2.zero, out Min, out Max);
             _body = null;
             for (var t = transform; t != null && _body == null; t = t.parent) _body = t.GetComponent<Rigidbody2D>();
         }

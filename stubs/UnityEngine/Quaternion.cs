@@ -114,7 +114,6 @@ namespace UnityEngine
             return q.normalized;
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
             if (forward.sqrMagnitude < 1e-12f) return identity;

@@ -28,17 +28,22 @@ namespace UnityEngine
         public static int vSyncCount { get; set; } = 1;
     }
 
-    // The user32 calls the input, GUI and screen stand-ins make; all answer "nothing" once the library is found missing.
+    // The user32 calls the frame loop, input, GUI and screen stand-ins make; all answer "nothing" once the library is found missing.
     internal static class EngineUser32
     {
         [StructLayout(LayoutKind.Sequential)] struct POINT { public int x, y; }
         [StructLayout(LayoutKind.Sequential)] struct RECT { public int left, top, right, bottom; }
+        [StructLayout(LayoutKind.Sequential)]
+        struct MSG { public IntPtr hwnd; public uint message; public UIntPtr wParam; public IntPtr lParam; public uint time; public int x, y; }
 
         [DllImport("user32.dll")] static extern short GetAsyncKeyState(int vKey);
         [DllImport("user32.dll")] static extern bool GetCursorPos(out POINT p);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr FindWindowW(string cls, string title);
         [DllImport("user32.dll")] static extern bool GetClientRect(IntPtr hwnd, out RECT r);
         [DllImport("user32.dll")] static extern bool ClientToScreen(IntPtr hwnd, ref POINT p);
+        [DllImport("user32.dll")] static extern bool PeekMessageW(out MSG msg, IntPtr hwnd, uint min, uint max, uint remove);
+        [DllImport("user32.dll")] static extern bool TranslateMessage(ref MSG msg);
+        [DllImport("user32.dll")] static extern IntPtr DispatchMessageW(ref MSG msg);
 
         static bool _missing;
         static IntPtr _hwnd;
@@ -49,6 +54,16 @@ namespace UnityEngine
             try { a(); return true; }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { _missing = true; return false; }
         }
+
+        // Delivers the queued messages to their window procedures.
+        internal static void Pump() => Call(() =>
+        {
+            while (PeekMessageW(out MSG m, IntPtr.Zero, 0, 0, 1))
+            {
+                TranslateMessage(ref m);
+                DispatchMessageW(ref m);
+            }
+        });
 
         internal static bool KeyDown(int vk)
         {

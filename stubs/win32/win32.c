@@ -96,6 +96,11 @@ static Win *W(HWND h)
 static int zof(Win *w) { return (int)(w - wins); }
 static Win *own(void) { return W((HWND)ownhwnd); }
 static int has(RECT r, POINT p) { return p.x >= r.left && p.x < r.right && p.y >= r.top && p.y < r.bottom; }
+static int slot(HANDLE h, intptr_t base)   // index of handle base + 4 * i in a 64-slot table, or -1
+{
+    intptr_t i = ((intptr_t)h - base) / 4;
+    return i >= 0 && i < 64 ? (int)i : -1;
+}
 
 // ---- text ----
 static int wlen(const WCHAR *s) { int n = 0; if (s) while (s[n]) n++; return n; }
@@ -234,6 +239,11 @@ static void setmin(Win *w, int m)
     w->style = m ? w->style | WS_MINIMIZE : w->style & ~WS_MINIMIZE;
     winev(m ? EV_MINSTART : EV_MINEND, w, 0);
     winev(EV_LOCATION, w, 0);
+}
+static void setcloak(Win *w, int k)   // 0, 1 (by the app, DWMWA_CLOAK) or 2 (by the shell)
+{
+    if (!w->cloak != !k) winev(k ? EV_CLOAKED : EV_UNCLOAKED, w, 0);
+    w->cloak = k;
 }
 
 // ---- keys, mouse, hotkeys ----
@@ -385,12 +395,8 @@ static void apply(char *line)
     else if (!strcmp(c, "hide")) setshow(w, 0);
     else if (!strcmp(c, "minimize")) setmin(w, 1);
     else if (!strcmp(c, "restore")) setmin(w, 0);
-    else if (!strcmp(c, "cloak") || !strcmp(c, "uncloak"))
-    {
-        int k = c[0] == 'c' ? 2 : 0;
-        if (!w->cloak != !k) winev(k ? EV_CLOAKED : EV_UNCLOAKED, w, 0);
-        w->cloak = k;
-    }
+    else if (!strcmp(c, "cloak")) setcloak(w, 2);
+    else if (!strcmp(c, "uncloak")) setcloak(w, 0);
     else if (!strcmp(c, "front")) setfg(place(w, 0));
     else if (!strcmp(c, "back")) place(w, 1);
 }
@@ -676,7 +682,8 @@ static void deliver_winevents(void)
         {
             Hook *h = &hk[k];
             if (!h->fn || e[i].ev < h->mn || e[i].ev > h->mx) continue;
-            if ((h->pid && h->pid != e[i].pid) || ((h->flags & 2) && e[i].pid == me) || ((h->flags & 1) && e[i].pid == me)) continue;
+            // WINEVENT_SKIPOWNTHREAD (1) is taken as WINEVENT_SKIPOWNPROCESS (2)
+            if ((h->pid && h->pid != e[i].pid) || ((h->flags & 3) && e[i].pid == me)) continue;
             h->fn(h->id, e[i].ev, (HWND)e[i].hwnd, e[i].obj, 0, e[i].pid, e[i].time);
         }
 }
@@ -820,12 +827,7 @@ API int32_t DwmSetWindowAttribute(HWND h, DWORD attr, const void *pv, DWORD cb)
     LOCK;
     Win *w = W(h);
     if (!w) RET((int32_t)0x80070006);
-    if (attr == 13 && cb >= 4)
-    {
-        int k = *(const int32_t *)pv ? 1 : 0;
-        if (!w->cloak != !k) winev(k ? EV_CLOAKED : EV_UNCLOAKED, w, 0);
-        w->cloak = k;
-    }
+    if (attr == 13 && cb >= 4) setcloak(w, *(const int32_t *)pv ? 1 : 0);
     RET(0);
 }
 API int32_t DwmExtendFrameIntoClientArea(HWND h, const void *margins) { (void)margins; LOCK; RET(W(h) ? 0 : (int32_t)0x80070006); }
@@ -902,8 +904,8 @@ API BOOL ReadFile(HANDLE h, void *buf, DWORD n, DWORD *read, void *ov) { (void)h
 API BOOL CancelIoEx(HANDLE h, void *ov) { (void)h; (void)ov; return fail(1168); }
 API BOOL CloseHandle(HANDLE h)
 {
-    intptr_t i = ((intptr_t)h - 0x7A000) / 4;
-    if (i < 0 || i >= 64 || !hpid[i]) return h == (HANDLE)(intptr_t)-1 ? 1 : fail(E_HANDLE);
+    int i = slot(h, 0x7A000);
+    if (i < 0 || !hpid[i]) return h == (HANDLE)(intptr_t)-1 ? 1 : fail(E_HANDLE);
     hpid[i] = 0;
     return 1;
 }
@@ -920,8 +922,8 @@ API HANDLE OpenProcess(DWORD acc, BOOL inherit, DWORD pid)
 }
 static int exepath(HANDLE h, char *out, size_t n)   // image path of a process handle
 {
-    intptr_t i = ((intptr_t)h - 0x7A000) / 4;
-    DWORD pid = h == (HANDLE)(intptr_t)-1 ? (DWORD)getpid() : i >= 0 && i < 64 ? hpid[i] : 0;
+    int i = slot(h, 0x7A000);
+    DWORD pid = h == (HANDLE)(intptr_t)-1 ? (DWORD)getpid() : i >= 0 ? hpid[i] : 0;
     if (!pid) return 0;
     if (pid == (DWORD)getpid())
     {
@@ -998,8 +1000,8 @@ static const char *regroot(HANDLE h)
 }
 static const char *regpath(HANDLE h)
 {
-    intptr_t i = ((intptr_t)h - 0x7C000) / 4;
-    return regroot(h) ? regroot(h) : i >= 0 && i < 64 ? regkeys[i] : NULL;
+    int i = slot(h, 0x7C000);
+    return regroot(h) ? regroot(h) : i >= 0 ? regkeys[i] : NULL;
 }
 static void reglog(const char *fmt, const char *a, const char *b, const char *c)
 {
@@ -1057,9 +1059,9 @@ API int32_t RegSetValueExW(HANDLE key, const WCHAR *name, DWORD res, DWORD type,
 API int32_t RegCloseKey(HANDLE key)
 {
     LOCK;
-    intptr_t i = ((intptr_t)key - 0x7C000) / 4;
+    int i = slot(key, 0x7C000);
     if (regroot(key)) RET((int32_t)0);
-    if (i < 0 || i >= 64 || !regkeys[i]) RET((int32_t)E_HANDLE);
+    if (i < 0 || !regkeys[i]) RET((int32_t)E_HANDLE);
     free(regkeys[i]);
     regkeys[i] = NULL;
     RET((int32_t)0);
@@ -1069,7 +1071,7 @@ API void SHChangeNotify(int32_t ev, uint32_t fl, const void *a, const void *b) {
 // ======== gdi32, user32: capture fills pixels with the window's flat colour ========
 typedef struct { int used, w, h; uint32_t *px; intptr_t sel; } Gdi;   // a memory DC or a bitmap
 static Gdi gdi[64];                    // handles 0x6D000 + 4 * slot
-static Gdi *G(HANDLE h) { intptr_t i = ((intptr_t)h - 0x6D000) / 4; return i >= 0 && i < 64 && gdi[i].used ? &gdi[i] : NULL; }
+static Gdi *G(HANDLE h) { int i = slot(h, 0x6D000); return i >= 0 && gdi[i].used ? &gdi[i] : NULL; }
 static HANDLE gnew(Gdi g)
 {
     for (int i = 0; i < 64; i++)
@@ -1085,19 +1087,15 @@ static void fill(Gdi *dc, int x, int y, int w, int h, uint32_t c)
         for (int i = x < 0 ? 0 : x; i < x + w && i < b->w; i++) b->px[j * b->w + i] = c;
 }
 API HANDLE CreateCompatibleDC(HANDLE dc) { (void)dc; LOCK; RET(gnew((Gdi){ 0 })); }
-static HANDLE newbitmap(int w, int h)
-{
-    pthread_mutex_lock(&mu);
-    if (w <= 0 || h <= 0) RET((HANDLE)NULL);
-    RET(gnew((Gdi){ .w = w, .h = h, .px = calloc((size_t)w * h, 4) }));
-}
 API HANDLE CreateDIBSection(HANDLE dc, const void *bmi, uint32_t usage, void **bits, HANDLE sec, DWORD off)
 {
     (void)dc; (void)usage; (void)sec; (void)off;
     const int32_t *hdr = bmi;
-    HANDLE b = newbitmap(hdr[1], hdr[2] < 0 ? -hdr[2] : hdr[2]);
-    if (bits) { LOCK; Gdi *g = G(b); *bits = g ? g->px : NULL; pthread_mutex_unlock(&mu); }
-    return b;
+    int w = hdr[1], h = hdr[2] < 0 ? -hdr[2] : hdr[2];
+    LOCK;
+    HANDLE b = w > 0 && h > 0 ? gnew((Gdi){ .w = w, .h = h, .px = calloc((size_t)w * h, 4) }) : NULL;
+    if (bits) *bits = b ? G(b)->px : NULL;
+    RET(b);
 }
 API HANDLE SelectObject(HANDLE dc, HANDLE obj)
 {

@@ -37,12 +37,7 @@ namespace App.Infrastructure.Overlay
         }
 
         /// <summary>world に当たった対象の持ち主。無ければ null。</summary>
-        public object HitTest(Vector2 world)
-        {
-            foreach (var t in _targets)
-                if (Hit(t.Value, world)) return t.Key;
-            return null;
-        }
+        public object HitTest(Vector2 world) => HitTest<object>(world);
 
         public T HitTest<T>(Vector2 world) where T : class
         {

@@ -53,11 +53,11 @@ namespace App.Infrastructure.Overlay
             NativeMethods.DwmExtendFrameIntoClientArea(hwnd, ref margins);
 
             RectI r;
-            if (multiMonitor) r = VirtualDesktop();
+            if (multiMonitor) r = ScreenMapper.VirtualDesktop();
             else
             {
                 var mons = ScreenMapper.EnumMonitors();
-                r = mons.Count == 0 ? VirtualDesktop() : mons[Mathf.Clamp(monitorIndex, 0, mons.Count - 1)].Bounds;
+                r = mons.Count == 0 ? ScreenMapper.VirtualDesktop() : mons[Mathf.Clamp(monitorIndex, 0, mons.Count - 1)].Bounds;
             }
             s.Place(r, SWP_FRAMECHANGED | SWP_SHOWWINDOW);
             Debug.Log($"[Overlay] hwnd=0x{hwnd.ToInt64():X} mode={mode} rect={r}");
@@ -76,7 +76,7 @@ namespace App.Infrastructure.Overlay
             NativeMethods.SetWindowPos(_hwnd, HWND_TOPMOST, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
         }
 
-        public void FitToVirtualDesktop() => Place(VirtualDesktop(), 0);
+        public void FitToVirtualDesktop() => Place(ScreenMapper.VirtualDesktop(), 0);
 
         public void PushForceInteractive() { _force++; UpdateClickThrough(); }
 
@@ -99,12 +99,6 @@ namespace App.Infrastructure.Overlay
         void Place(RectI r, uint flags)
         {
             NativeMethods.SetWindowPos(_hwnd, HWND_TOPMOST, r.Left, r.Top, r.Width, r.Height, flags | SWP_NOACTIVATE);
-        }
-
-        static RectI VirtualDesktop()
-        {
-            int x = NativeMethods.GetSystemMetrics(76), y = NativeMethods.GetSystemMetrics(77);
-            return new RectI(x, y, x + NativeMethods.GetSystemMetrics(78), y + NativeMethods.GetSystemMetrics(79));
         }
 
         public void Dispose()

@@ -50,18 +50,16 @@ namespace App.Infrastructure.Win32
 
             var mi = new NativeMethods.MONITORINFO { cbSize = Marshal.SizeOf<NativeMethods.MONITORINFO>() };
             NativeMethods.GetMonitorInfoW(NativeMethods.MonitorFromWindow(_hwnd, MONITOR_DEFAULTTONEAREST), ref mi);
+            RectI monitor = ToRect(mi.rcMonitor), work = ToRect(mi.rcWork);
             var monitors = EnumMonitors();
-            var virt = new RectI(
-                NativeMethods.GetSystemMetrics(76), NativeMethods.GetSystemMetrics(77),
-                NativeMethods.GetSystemMetrics(76) + NativeMethods.GetSystemMetrics(78),
-                NativeMethods.GetSystemMetrics(77) + NativeMethods.GetSystemMetrics(79));
+            var virt = VirtualDesktop();
             float scale = UnityEngine.Screen.width > 0 && client.Width > 0 ? (float)client.Width / UnityEngine.Screen.width : 1f;
 
-            bool changed = client != ClientRect || ToRect(mi.rcMonitor) != MonitorRect || ToRect(mi.rcWork) != WorkAreaRect
+            bool changed = client != ClientRect || monitor != MonitorRect || work != WorkAreaRect
                            || virt != VirtualRect || !Mathf.Approximately(scale, Scale) || !SameMonitors(monitors);
             ClientRect = client;
-            MonitorRect = ToRect(mi.rcMonitor);
-            WorkAreaRect = ToRect(mi.rcWork);
+            MonitorRect = monitor;
+            WorkAreaRect = work;
             VirtualRect = virt;
             Scale = scale;
             _monitors = monitors;
@@ -121,6 +119,13 @@ namespace App.Infrastructure.Win32
         }
 
         internal static RectI ToRect(NativeMethods.RECT r) => new RectI(r.Left, r.Top, r.Right, r.Bottom);
+
+        /// <summary>仮想デスクトップ（全モニターの外接矩形）。</summary>
+        internal static RectI VirtualDesktop()
+        {
+            int x = NativeMethods.GetSystemMetrics(76), y = NativeMethods.GetSystemMetrics(77);
+            return new RectI(x, y, x + NativeMethods.GetSystemMetrics(78), y + NativeMethods.GetSystemMetrics(79));
+        }
 
         /// <summary>全モニターを列挙順に返す。</summary>
         internal static List<MonitorInfo> EnumMonitors()
