@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace App.Tests
@@ -12,6 +13,27 @@ namespace App.Tests
             Assert.Contains("[Boot] ready.", log);
             Assert.Contains("[Cloak] 表示する", log);
             Assert.Contains("[Boot] global command: Quit", log);
+            Assert.DoesNotContain("[PlayerRun] timeout", log);
+        }
+
+        [Fact]
+        public void QuitHotkeyFromSettingsReplacesTheDefault()
+        {
+            // 終了を Ctrl+Shift+Alt+X にした設定。既定の Q は何もしない、一時停止 P は既定のまま
+            string dir = PlayerRun.NewDir("hotkeys");
+            string data = Path.Combine(dir, "home", ".config", "unity3d", "DefaultCompany", "App");
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "settings.json"), @"{ ""hotkeys"": { ""quit"": ""Ctrl+Shift+Alt+X"" } }");
+            string log = PlayerRun.Run(dir, PlayerRun.Desktop + PlayerRun.QuitAt(4) + @"
+at 4.5 key up Q
+at 5 key down P
+at 5.5 key up P
+at 6 key down X
+", 30);
+
+            int pause = log.IndexOf("[Boot] global command: TogglePause");
+            Assert.True(pause >= 0, log);
+            Assert.True(log.IndexOf("[Boot] global command: Quit") > pause, log);
             Assert.DoesNotContain("[PlayerRun] timeout", log);
         }
 

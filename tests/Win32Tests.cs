@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using App.Domain;
+using App.Game.Settings;
 using App.Infrastructure.Overlay;
 using App.Infrastructure.Win32;
 using UnityEngine;
@@ -135,7 +136,7 @@ window 0x10020 0 0 1920 1080 Progman explorer.exe ""Program Manager""
         [Fact]
         public void HotkeyPressArrivesAsItsGlobalCommand()
         {
-            using var m = new WindowMessageSource(_hwnd);
+            using var m = new WindowMessageSource(_hwnd, new AppSettings.Hotkeys());
             Assert.True(m.IsActive);
             Schedule(0.4, "key down CONTROL", "key down SHIFT", "key down MENU", "key down R");
             GlobalCommand cmd = default;
@@ -146,7 +147,7 @@ window 0x10020 0 0 1920 1080 Progman explorer.exe ""Program Manager""
         [Fact]
         public void LeftPressArrivesAsMouseEventOnlyWhileInteractive()
         {
-            using var m = new WindowMessageSource(_hwnd);
+            using var m = new WindowMessageSource(_hwnd, new AppSettings.Hotkeys());
             MouseEvent ev = default;
             _overlay.PushForceInteractive();
             Schedule(0.4, "mouse move 2200 300", "mouse down left");

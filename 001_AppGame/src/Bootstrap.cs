@@ -403,7 +403,7 @@ namespace App.Game
 
         private void OnHwndReady(nint hwnd)
         {
-            _messages = new WindowMessageSource(hwnd);
+            _messages = new WindowMessageSource(hwnd, _settings.hotkeys);
             _messages.LayoutChanged += () =>
             {
                 UnityEngine.Debug.Log("[Boot] layout changed (WM_SETTINGCHANGE / DISPLAYCHANGE / DPICHANGED)");

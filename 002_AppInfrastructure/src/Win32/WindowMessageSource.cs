@@ -35,13 +35,12 @@ namespace App.Infrastructure.Win32
         /// <summary>サブクラス化とホットキー登録が済んでいるか。</summary>
         public bool IsActive => _oldProc != IntPtr.Zero && _hotkeyIds.Count > 0;
 
-        public WindowMessageSource(IntPtr hwnd)
+        public WindowMessageSource(IntPtr hwnd, AppSettings.Hotkeys keys)
         {
             _hwnd = hwnd;
             _proc = WndProc;
             _oldProc = NativeMethods.SetWindowLongPtrW(hwnd, GWLP_WNDPROC, Marshal.GetFunctionPointerForDelegate(_proc));
 
-            var keys = new AppSettings.Hotkeys();
             string[] combos = { keys.quit, keys.pause, keys.respawn, keys.debug };
             for (int i = 0; i < combos.Length; i++)
             {
