@@ -24,14 +24,36 @@ at 5.7 mouse up right
         [Fact]
         public void RightClickOnTheAvatarOpensTheMenu()
         {
-            // メニューの 3 番目「終了」
+            // メニューの 4 番目「終了」
             string log = Run(PlayerRun.NewDir("ui-menu"), Menu + @"
-at 6.2 mouse move 1060 420
+at 6.2 mouse move 1060 450
 at 6.6 mouse down left
 at 6.8 mouse up left
 ");
             Assert.Contains("[Boot] メニューから終了", log);
             Assert.DoesNotContain("[PlayerRun] timeout", log);
+        }
+
+        [Fact]
+        public void PadButtonSetupFromTheMenuIsSaved()
+        {
+            // 「パッドのボタン設定...」→ A B X Y BACK START LB RB を押し、L2 と R2 は画面中央のウィザードで
+            // 「スキップ」(720,610)、L3 R3 を押す
+            string dir = PlayerRun.NewDir("ui-remap");
+            string input = Menu + "pad 0\nat 6.2 mouse move 1060 420\nat 6.6 mouse down left\nat 6.8 mouse up left\n";
+            double t = 7.2;
+            foreach (string b in new[] { "0x1000", "0x2000", "0x4000", "0x8000", "0x20", "0x10", "0x100", "0x200", "skip", "skip", "0x40", "0x80" })
+            {
+                input += string.Format(CultureInfo.InvariantCulture, b == "skip"
+                    ? "at {0:F1} mouse move 720 610\nat {1:F1} mouse down left\nat {2:F1} mouse up left\n"
+                    : "at {0:F1} pad 0 buttons {3}\nat {2:F1} pad 0 buttons 0\n", t, t + 0.1, t + 0.2, b);
+                t += 0.4;
+            }
+            string log = Run(dir, input + PlayerRun.QuitAt(13));
+
+            Assert.Contains("[Remap] 完了: 10 ボタンを割り当てた", log);
+            Assert.Contains("\"buttons\":[\"South\",\"East\",\"West\",\"North\",\"L1\",\"R1\",\"Back\",\"Start\",\"L3\",\"R3\"]",
+                Regex.Replace(Settings(dir), @"\s", ""));
         }
 
         [Fact]

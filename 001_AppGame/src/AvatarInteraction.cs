@@ -99,6 +99,9 @@ namespace App.Game
         /// <summary>終了要求。Composition Root が QuitApp へ繋ぐ。</summary>
         public event Action QuitRequested;
 
+        /// <summary>パッドのボタン設定の要求。Composition Root が BeginRemap へ繋ぐ。</summary>
+        public event Action RemapRequested;
+
         /// <summary>設定の変更。呼び側が保存する。</summary>
         public event Action SettingsChanged;
 
@@ -1144,6 +1147,7 @@ namespace App.Game
                 _menuItems.Add(("ツールバーを表示", ToggleToolbarFromMenu));
 
             _menuItems.Add(("設定...", OpenSettingsWindow));
+            _menuItems.Add(("パッドのボタン設定...", RemapFromMenu));
             _menuItems.Add(("終了", QuitFromMenu));
         }
 
@@ -1158,6 +1162,12 @@ namespace App.Game
         {
             CloseUi();
             QuitRequested?.Invoke();
+        }
+
+        void RemapFromMenu()
+        {
+            CloseUi();
+            RemapRequested?.Invoke();
         }
 
         void OpenSettingsWindow()

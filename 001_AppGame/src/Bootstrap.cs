@@ -331,6 +331,7 @@ namespace App.Game
                 UnityEngine.Debug.Log("[Boot] メニューから終了");
                 Application.Quit();
             };
+            _interaction.RemapRequested += BeginRemap;
             _interaction.SettingsChanged += SaveSettingsQuietly;
             _interaction.SettingsChanged += () => _companions?.ApplySettings();
             _interaction.AvatarScaleChanged += ApplyAvatarScale;
