@@ -77,20 +77,50 @@ namespace App.Tests
             var bumped = false;
             brick.Bumped += () => bumped = true;
 
-            var body = new GameObject("Jumper");
-            body.layer = LayerMask.NameToLayer("Player");
-            var rb = body.AddComponent<Rigidbody2D>();
-            body.AddComponent<CapsuleCollider2D>().size = new Vector2(0.5f, 1.6f);
-            body.AddComponent<PlayerController>();
-            // 頭が下面の 0.3u 下から、上向きに跳んで当たる。
-            body.transform.position = new Vector3(0f, 3f - brick.Size * 0.5f - 0.3f - 0.8f, 0f);
-            rb.linearVelocity = new Vector2(0f, 5f);
+            var body = JumpInto(brick);
             EngineLoop.RunFrames(30);
 
             Assert.True(bumped);
             Assert.Equal(0, blocks.Count);
             Assert.Empty(settings.blocks);
             UnityEngine.Object.Destroy(body);
+        }
+
+        [Fact]
+        public void QuestionBlockHitFromBelowHopsAndComesBack()
+        {
+            var blocks = new BlockManager(Root("b4"), Screen(), null, new AppSettings());
+            var block = blocks.Add(new Vector2(0f, 3f), BlockKind.Question);
+            var visual = FirstChild(block.transform);
+
+            var body = JumpInto(block);
+            float top = 0f;
+            for (int i = 0; i < 30; i++)
+            {
+                EngineLoop.RunFrames(1);
+                top = Mathf.Max(top, visual.localPosition.y);
+            }
+            EngineLoop.RunFrames(30);
+
+            // 見た目だけが跳ねて元へ戻り、ブロックは残る
+            Assert.True(top > block.Size * 0.1f, $"top={top}");
+            Assert.Equal(Vector3.zero, visual.localPosition);
+            Assert.Equal(new Vector2(0f, 3f), block.WorldPosition);
+            Assert.Equal(1, blocks.Count);
+            UnityEngine.Object.Destroy(body);
+        }
+
+        /// <summary>頭が block の下面の 0.3u 下から、上向きに跳んで当たるプレイヤー。</summary>
+        static GameObject JumpInto(DesktopBlock block)
+        {
+            var body = new GameObject("Jumper");
+            body.layer = LayerMask.NameToLayer("Player");
+            var rb = body.AddComponent<Rigidbody2D>();
+            body.AddComponent<CapsuleCollider2D>().size = new Vector2(0.5f, 1.6f);
+            body.AddComponent<PlayerController>();
+            body.transform.position = new Vector3(0f, block.WorldPosition.y - block.Size * 0.5f - 0.3f - 0.8f, 0f);
+            rb.linearVelocity = new Vector2(0f, 5f);
+            return body;
         }
 
         [Fact]

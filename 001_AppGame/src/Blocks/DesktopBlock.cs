@@ -1,17 +1,20 @@
 using System;
+using System.Collections;
 using UnityEngine;
 
 namespace App.Game.Blocks
 {
     /// <summary>
     /// デスクトップに置く 1 個のブロック。Platform レイヤの箱なので上に乗れる。
-    /// 下から頭で叩かれると Bumped、レンガならさらに Broke を出す（消すのは BlockManager）。
+    /// 下から頭で叩かれると見た目が跳ねて Bumped、レンガならさらに Broke を出す（消すのは BlockManager）。
     /// </summary>
     public sealed class DesktopBlock : MonoBehaviour
     {
         /// <summary>下面からこの深さまでに頭があれば触れているとみなす（u）。</summary>
         const float ProbeDepth = 0.05f;
         const int ProbeCount = 5;
+        /// <summary>叩かれて見た目が跳ねる高さ（1 辺に対する割合）と時間（秒）。</summary>
+        const float HopHeight = 0.25f, HopSeconds = 0.2f;
 
         BlockKind _kind;
         BoxCollider2D _box;
@@ -79,6 +82,7 @@ namespace App.Game.Blocks
             // 触れ始めた 1 回だけ数える。
             if (now && !_touching)
             {
+                StartCoroutine(Hop());
                 Bumped?.Invoke();
                 if (_kind == BlockKind.Brick)
                 {
@@ -87,6 +91,17 @@ namespace App.Game.Blocks
                 }
             }
             _touching = now;
+        }
+
+        /// <summary>見た目の子だけが上がって戻る。当たりの箱は動かさない。</summary>
+        IEnumerator Hop()
+        {
+            for (float t = 0f; t < HopSeconds; t += Time.deltaTime)
+            {
+                _visual.localPosition = Vector3.up * (Size * HopHeight * Mathf.Sin(Mathf.PI * t / HopSeconds));
+                yield return null;
+            }
+            _visual.localPosition = Vector3.zero;
         }
     }
 }
