@@ -143,6 +143,37 @@ namespace App.Tests
         }
 
         [Fact]
+        public void AnimatorRebindDropsTheSittingOfTheLastModel()
+        {
+            static Animator With(params string[] names)
+            {
+                var ps = Array.ConvertAll(names, n => new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Float });
+                var a = new GameObject("model").AddComponent<Animator>();
+                a.runtimeAnimatorController = new RuntimeAnimatorController(ps, new[] { "Base Layer" });
+                return a;
+            }
+            var anim = new AvatarAnimator(null);
+            anim.Bind(With("Speed", "IsGrounded", "VerticalVelocity", "Sitting"));
+            Assert.True(anim.SittingAvailable);
+            anim.Bind(With("Speed", "IsGrounded", "VerticalVelocity"));
+            Assert.False(anim.SittingAvailable);
+        }
+
+        [Fact]
+        public void DisablingThePlayingFidgetLetsTheNextOneCome()
+        {
+            var d = new IdleFidgetDirector(3);
+            d.SetDelay(0.5f);
+            var ctx = new IdleFidgetDirector.Context { Grounded = true, CurrentYaw = 90f, FacingSettled = true };
+            for (int i = 0; i < 40 && !d.Active; i++) d.Tick(0.05f, in ctx, false);
+            Assert.True(d.Active);
+            d.SetEntryEnabled(d.Index, false);
+            Assert.False(d.Active);
+            for (int i = 0; i < 40 && !d.Active; i++) d.Tick(0.05f, in ctx, false);
+            Assert.True(d.Active);
+        }
+
+        [Fact]
         public void PropJsonKindsAndStanceModeAreParsed()
         {
             const string json = @"{""model"":""a.glb"",""holster"":""s.glb"",

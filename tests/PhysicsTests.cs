@@ -44,6 +44,18 @@ namespace App.Tests
         static float Y(PlayerController p) => p.transform.position.y;
 
         [Fact]
+        public void AvatarRootSetAfterAwakeScalesFromItsOwnPosition()
+        {
+            var p = Player(new GameObject("late-root").transform, new Vector2(X, Line + 30f));
+            var avatarRoot = new GameObject("AvatarRoot").transform;
+            avatarRoot.SetParent(p.transform, false);
+            avatarRoot.localPosition = new Vector3(0f, -0.8f, 0f);
+            p.SetAvatarRoot(avatarRoot);
+            p.BodyScale = 2f;
+            Assert.Equal(-1.6f, avatarRoot.localPosition.y, 3);
+        }
+
+        [Fact]
         public void JumpReachesPredictedHeightAndComesToRestOnTheEdge()
         {
             var root = new GameObject("PhysicsJump").transform;

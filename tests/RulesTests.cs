@@ -185,9 +185,10 @@ namespace App.Tests
             Assert.Equal(PadAssignment.Kind.None, PadAssignment.Resolve(null, false).Kind);
             Assert.Equal(PadAssignment.Kind.Auto, PadAssignment.Resolve("AUTO", false).Kind);
             Assert.Equal(PadAssignment.Kind.None, PadAssignment.Resolve("None", true).Kind);
-            var pad = PadAssignment.Resolve(" auto ", true);
+            Assert.Equal(PadAssignment.Kind.Auto, PadAssignment.Resolve(" auto ", false).Kind);
+            var pad = PadAssignment.Resolve(" XINPUT#0 ", true);
             Assert.Equal(PadAssignment.Kind.Pad, pad.Kind);
-            Assert.Equal("auto", pad.Key);
+            Assert.Equal("XINPUT#0", pad.Key);
         }
     }
 }

@@ -59,21 +59,27 @@ at 6.8 mouse up left
         [Fact]
         public void SettingsWindowSliderLandsInSettingsJson()
         {
-            // 「設定...」→ 窓 (740,320) のタブ「しぐさ」→ 待ち時間のスライダーを 16 秒へ
+            // 「設定...」→ 窓 (740,320) の表示の大きさのスライダーを 2.1 倍へ引いて離す
+            // → タブ「しぐさ」→ 待ち時間のスライダーを 16 秒へ
             string dir = PlayerRun.NewDir("ui-settings");
             string log = Run(dir, Menu + @"
 at 6.2 mouse move 1060 390
 at 6.6 mouse down left
 at 6.8 mouse up left
-at 7.2 mouse move 1060 380
-at 7.4 mouse down left
-at 7.6 mouse up left
+at 7.0 mouse move 777 659
+at 7.1 mouse down left
+at 7.2 mouse move 800 659
+at 7.3 mouse up left
+at 7.5 mouse move 1060 380
+at 7.6 mouse down left
+at 7.7 mouse up left
 at 7.9 mouse move 900 465
 at 8.1 mouse down left
 at 8.3 mouse move 940 465
 at 8.5 mouse up left
 " + PlayerRun.QuitAt(9));
             Assert.Contains("[Boot] global command: Quit", log);
+            Assert.Contains("[Boot] 表示倍率 x2.10 を適用した", log);
             Assert.Contains("\"fidgetDelaySeconds\": 16,", Settings(dir));
         }
 

@@ -118,6 +118,7 @@ namespace App.Game
             _paramsPresent = false;
             _fidgetParamsPresent = false;
             _postureParamPresent = false;
+            _sittingParamPresent = false;
             if (_animator == null)
             {
                 Debug.LogWarning("[Anim] Animator が null");

@@ -138,7 +138,8 @@ namespace App.Game
                 _blinkElapsed = 0f;
                 // A double blink is only rolled at the start of a first blink. A queued second
                 // blink never queues a third.
-                if (_blinkQueued == 0 && _rng.NextDouble() < DoubleBlinkChance) _blinkQueued = 1;
+                if (_blinkQueued > 0) _blinkQueued--;
+                else if (_rng.NextDouble() < DoubleBlinkChance) _blinkQueued = 1;
             }
             else
             {
@@ -155,7 +156,6 @@ namespace App.Game
             if (_blinkQueued > 0)
             {
                 // 続けてもう一度まばたきするまでの短い間。
-                _blinkQueued--;
                 // The second blink of a pair starts 0.12 s after the first ends, instead of after
                 // a random interval.
                 _nextBlinkAt = _now + 0.12f;

@@ -670,8 +670,9 @@ namespace App.Game
             GUI.Label(new Rect(x + w - 52f, y, 52f, 20f), string.Format("x{0:F1}", _avatarScale), _note);
 
             // During a slider drag only _avatarScale changes; the scale event and the save fire
-            // once on MouseUp, so resizing is not applied on every frame.
-            if (_scaleDirty && Event.current.type == EventType.MouseUp)
+            // once on MouseUp, so resizing is not applied on every frame. rawType still reads
+            // MouseUp after the slider has used its release.
+            if (_scaleDirty && Event.current.rawType == EventType.MouseUp)
             {
                 _scaleDirty = false;
                 AvatarScaleChanged?.Invoke(_avatarScale);

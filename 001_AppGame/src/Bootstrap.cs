@@ -752,6 +752,8 @@ namespace App.Game
             var slot = await PropSetup.SetupAsync(_vrm.CurrentGameObject, _vrmPath, _settings, "Boot");
             // A null slot means this avatar gets no prop. All prop fields stay cleared.
             if (slot == null) return;
+            // A setup started earlier may have finished during the await; its rig is replaced.
+            _props?.Dispose();
             _props = slot.Rig;
             _propDef = slot.Def;
             _propBindings = slot.Bindings;

@@ -171,7 +171,10 @@ namespace App.Game
             c.Props = null;
             if (c.Loader?.CurrentGameObject == null) return;
 
-            c.Props = await PropSetup.SetupAsync(c.Loader.CurrentGameObject, c.Path, _settings, "Companion");
+            var props = await PropSetup.SetupAsync(c.Loader.CurrentGameObject, c.Path, _settings, "Companion");
+            // A refresh started earlier may have finished during the await; its props are replaced.
+            c.Props?.Dispose();
+            c.Props = props;
             if (c.Props?.Rig == null) return;
 
             // Both callbacks are optional; when unset, strikes go nowhere and projectiles are not

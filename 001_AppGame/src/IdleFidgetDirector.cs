@@ -411,7 +411,13 @@ namespace App.Game
         {
             if (i < 0 || i >= _entryEnabled.Length) return;
             _entryEnabled[i] = value;
-            if (!value && Active && Index == i) Stop();
+            if (!value && Active && _pending == i)
+            {
+                Stop();
+                // The avatar may still be idling, so the next fidget is scheduled as Tick does
+                // after a clip ends.
+                _nextAt = _now + NextInterval();
+            }
         }
 
         public void ApplyDisabled(IEnumerable<string> disabledNames)

@@ -35,11 +35,10 @@ namespace App.Game
             // None.
             if (string.IsNullOrWhiteSpace(padValue))
                 return new Resolved(isMain ? Kind.Auto : Kind.None);
-            // Keywords match without regard to case but are not trimmed, so " auto" falls through
-            // to a pad key.
-            if (string.Equals(padValue, Auto, StringComparison.OrdinalIgnoreCase))
+            // Keywords match trimmed and without regard to case, so " auto" is still Auto.
+            if (string.Equals(padValue.Trim(), Auto, StringComparison.OrdinalIgnoreCase))
                 return new Resolved(Kind.Auto);
-            if (string.Equals(padValue, None, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(padValue.Trim(), None, StringComparison.OrdinalIgnoreCase))
                 return new Resolved(Kind.None);
             // Any other value names a specific pad and is stored trimmed.
             return new Resolved(Kind.Pad, padValue.Trim());

@@ -236,7 +236,18 @@ namespace App.Game
         // ============================== 外部からの設定 ==============================
 
         public void SetTuning(PlayerTuning t) => _tuning = t;
-        public void SetAvatarRoot(Transform t) => _avatarRoot = t;
+        public void SetAvatarRoot(Transform t)
+        {
+            _avatarRoot = t;
+            // Awake が済んだ後に渡されたら、Awake と同じく自分自身は外し、基準位置を取り直す
+            if (!_capsuleBaseCaptured) return;
+            if (_avatarRoot == transform)
+            {
+                Debug.LogError("[Player] _avatarRoot が自分自身に設定されている。回転で 2D コライダーが潰れるため、子の AvatarRoot を指定すること。今回は回転を無効化する");
+                _avatarRoot = null;
+            }
+            _avatarRootLocal0 = _avatarRoot != null ? _avatarRoot.localPosition : Vector3.zero;
+        }
 
         /// <summary>毎フレームの入力を受け取る。実際の反映は固定ステップ側で行う。</summary>
         public void FeedInput(float moveX, bool jumpDown, bool jumpHeld)

@@ -117,9 +117,17 @@ namespace App.Game
                 UnityEngine.Debug.LogError($"[VRM] onLoaded で例外: {e}");
             }
 
-            // This can throw on cancellation with the instance already made current and its meshes
-            // hidden.
-            await SettleAndApplyScaleAsync(instance, awaitCaller, ct);
+            // On cancellation the new instance, already current but unscaled and hidden, is
+            // removed before the cancellation is passed on.
+            try
+            {
+                await SettleAndApplyScaleAsync(instance, awaitCaller, ct);
+            }
+            catch (OperationCanceledException)
+            {
+                DestroyCurrent();
+                throw;
+            }
 
             // スケールと足元を合わせ終えてから表示する
             if (_currentGltf != null)

@@ -18,7 +18,10 @@ namespace UnityEngine
 
         // In the coordinates of the innermost scroll view, as Unity gives them.
         public Vector2 mousePosition { get => raw - GUI.offset; set => raw = value + GUI.offset; }
-        public void Use() => type = EventType.Used;
+        public void Use() { _used ??= type; type = EventType.Used; }
+        // The type before any control used the event.
+        public EventType rawType => _used ?? type;
+        EventType? _used;
 
         static bool _left, _right;
 
@@ -87,10 +90,11 @@ namespace UnityEngine
         public static bool Button(Rect position, string text) => Click(position);
         public static bool Toggle(Rect position, bool value, string text) => Click(position) ? !value : value;
 
-        // The press and the drag move the thumb under the mouse; the release is left to the caller.
+        // The press and the drag move the thumb under the mouse; the release ends the drag and is used.
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
             var e = Event.current;
+            if (e.type == EventType.MouseUp && IsHot(position)) { _hasHot = false; e.Use(); return value; }
             if (!Press(position) && !(e.type == EventType.MouseDrag && IsHot(position))) return value;
             float t = Mathf.Clamp01((e.mousePosition.x - position.x) / position.width);
             e.Use();

@@ -54,7 +54,6 @@ namespace App.Game.Props
                 var def = JsonUtility.FromJson<PropDefinition>(readAllText(jsonPath));
                 if (def == null) { Debug.LogError($"[Prop] 定義を読めない（JSON が空か壊れている）: {jsonPath}"); return null; }
 
-                def.FillMissing();
                 // The folder must be set before the id fallback and before Validate, and both
                 // depend on it.
                 def.Folder = Path.GetDirectoryName(jsonPath) ?? "";
@@ -62,6 +61,8 @@ namespace App.Game.Props
                 {
                     def.id = new DirectoryInfo(def.Folder).Name;        // フォルダ名を既定の id にする
                 }
+                // After the id fallback, so a missing display name takes the folder name too.
+                def.FillMissing();
 
                 var problem = def.Validate();
                 if (problem != null)

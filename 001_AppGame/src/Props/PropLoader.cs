@@ -59,9 +59,13 @@ namespace App.Game.Props
                 return null;
             }
             if (inst == null) { Debug.LogError("[Prop] LoadAsync が null を返した: " + path); return null; }
-            // Checked again after loading; if cancelled here, the instance is not added to _loaded
-            // and is not destroyed by Dispose.
-            ct.ThrowIfCancellationRequested();
+            // Checked again after loading; if cancelled here, the instance is destroyed before the
+            // cancellation is passed on, since it is not yet in _loaded for Dispose.
+            if (ct.IsCancellationRequested)
+            {
+                if (Application.isPlaying) Object.Destroy(inst.gameObject); else Object.DestroyImmediate(inst.gameObject);
+                ct.ThrowIfCancellationRequested();
+            }
 
             var go = inst.gameObject;
             go.name = Path.GetFileNameWithoutExtension(path);

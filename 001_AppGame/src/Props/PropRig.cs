@@ -1622,6 +1622,8 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         _gripLayer = _swingLayer = -1;
         _gripWeight = 0f;
         _swingTime = -1f;
+        // Cleared with the layer, so the next PlayMotion resolves the layer again.
+        _swingAction = null;
         _katana = null;
         _saya = null;
         _handBone = null;

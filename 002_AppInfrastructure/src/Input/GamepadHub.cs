@@ -268,6 +268,8 @@ namespace App.Infrastructure.Input
                 Edges.Reset();
                 if (chosen != null)
                 {
+                    // Held buttons become the previous state, so only later presses are edges.
+                    Edges.Update(chosen.State.Buttons);
                     PadMapping applied = ResolveMapping(chosen.Source);
                     Debug.Log($"[GamepadHub] active pad -> {chosen.Source.ProductName} ({chosen.Key})  " +
                               $"mapping='{(applied ?? PadMapping.Fallback).Name}'" +

@@ -63,16 +63,19 @@ namespace App.Infrastructure.Input
             public UInt16 Usage;
             public int LogicalMin;
             public int LogicalMax;
+            public int BitSize;
             public bool Present;
             /// <summary>
             /// Maps LogicalMin..LogicalMax onto -1..1. For example, with 0..255 a raw 128 gives
-            /// 128/255*2-1 ≈ 0.004, and a zero or inverted range yields 0.
+            /// 128/255*2-1 ≈ 0.004, and a zero or inverted range yields 0. With a signed range the
+            /// raw bits are sign-extended from BitSize first, so -127..127 reads 0xFF as -1.
             /// </summary>
             public float Normalize(uint raw)
             {
                 if (LogicalMax <= LogicalMin) return 0f;
                 float range = LogicalMax - LogicalMin;
-                return Mathf.Clamp(((float)raw - LogicalMin) / range * 2f - 1f, -1f, 1f);
+                float v = LogicalMin < 0 ? (int)(raw << (32 - BitSize)) >> (32 - BitSize) : (float)raw;
+                return Mathf.Clamp((v - LogicalMin) / range * 2f - 1f, -1f, 1f);
             }
         }
         private AxisCap _capX, _capY, _capRightX, _capRightY, _capHat;
@@ -261,6 +264,7 @@ namespace App.Infrastructure.Input
                     Usage = v.UsageMin,
                     LogicalMin = v.LogicalMin,
                     LogicalMax = v.LogicalMax,
+                    BitSize = v.BitSize,
                     Present = true,
                 };
             }
