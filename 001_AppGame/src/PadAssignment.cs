@@ -36,12 +36,13 @@ namespace App.Game
             if (string.IsNullOrWhiteSpace(padValue))
                 return new Resolved(isMain ? Kind.Auto : Kind.None);
             // Keywords match trimmed and without regard to case, so " auto" is still Auto.
-            if (string.Equals(padValue.Trim(), Auto, StringComparison.OrdinalIgnoreCase))
+            string value = padValue.Trim();
+            if (string.Equals(value, Auto, StringComparison.OrdinalIgnoreCase))
                 return new Resolved(Kind.Auto);
-            if (string.Equals(padValue.Trim(), None, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(value, None, StringComparison.OrdinalIgnoreCase))
                 return new Resolved(Kind.None);
             // Any other value names a specific pad and is stored trimmed.
-            return new Resolved(Kind.Pad, padValue.Trim());
+            return new Resolved(Kind.Pad, value);
         }
     }
 }

@@ -74,12 +74,20 @@ namespace UnityEngine
             return true;
         }
 
+        // The release of the control that took the press: it lets go and uses the event.
+        static bool Release(Rect r)
+        {
+            var e = Event.current;
+            if (e.type != EventType.MouseUp || !IsHot(r)) return false;
+            _hasHot = false; e.Use();
+            return true;
+        }
+
         // Pressed and released inside the same control.
         static bool Click(Rect r)
         {
-            var e = Event.current;
-            if (Press(r)) e.Use();
-            else if (e.type == EventType.MouseUp && IsHot(r)) { _hasHot = false; e.Use(); return Hit(r); }
+            if (Press(r)) Event.current.Use();
+            else if (Release(r)) return Hit(r);
             return false;
         }
 
@@ -94,7 +102,7 @@ namespace UnityEngine
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
         {
             var e = Event.current;
-            if (e.type == EventType.MouseUp && IsHot(position)) { _hasHot = false; e.Use(); return value; }
+            if (Release(position)) return value;
             if (!Press(position) && !(e.type == EventType.MouseDrag && IsHot(position))) return value;
             float t = Mathf.Clamp01((e.mousePosition.x - position.x) / position.width);
             e.Use();
