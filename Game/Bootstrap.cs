@@ -23,17 +23,17 @@ using UnityEngine.InputSystem;
 namespace App.Game
 {
     /// <summary>
-    /// エントリーポイント。Phase 1 ハーネス。
+    /// エントリーポイント。
     /// 画面スケール／ワールド境界の基盤。Screen はメインスレッド専用。
     /// </summary>
     public sealed class Bootstrap : MonoBehaviour
     {
-        [Tooltip("仮プレイヤー。Phase 2 の時点では VRM ではなくキューブ")]
+        [Tooltip("仮プレイヤー。VRM ではなくキューブ")]
         [SerializeField] private Transform _playerStub;
         [SerializeField] private Camera _camera;
         [SerializeField] private PlayerTuning _tuning;
 
-        [Tooltip("§4.4.3 の PlayerAnimator.controller。クリップは未入手で空ステート")]
+        [Tooltip("PlayerAnimator.controller。クリップは未入手で空ステート")]
         [SerializeField] private RuntimeAnimatorController _animatorController;
 
         private const int StableFrames = 3;
@@ -88,7 +88,7 @@ namespace App.Game
         /// <summary>メインの VRM 読み込みが走っている間は追加読み込みを保留する</summary>
         private bool _vrmBusy;
 
-        /// <summary>アバター別の入力ルーティング（設計書 21 節）</summary>
+        /// <summary>アバター別の入力ルーティング</summary>
         private AvatarInputRouter _router;
 
         private PadAssignment.Resolved _mainRes = new PadAssignment.Resolved(PadAssignment.Kind.Auto, "");
@@ -174,13 +174,13 @@ namespace App.Game
             }
 
             _settings = SettingsStore.Load();
-            // .vrm ダブルクリックでビューアを起動させる登録（GitHub §4.2-5）。
+            // .vrm ダブルクリックでビューアを起動させる登録。
             // エディタでは行わない: Unity の実行ファイルを登録すると Unity Editor で .vrm が開かれてしまう
             if (!Application.isEditor && _settings.registerFileAssociation)
                 VrmFileAssociation.Register(VrmFileAssociation.CurrentExePath());
             ApplyFrameRate();
 
-            // M1 計測（設計書 3.3）
+            // 計測
             UnityEngine.Debug.Log(
                 $"[Boot] dpiAwareness = {DpiScope.DescribeCurrentAwareness()}  " +
                 $"runInBackground={Application.runInBackground}");
@@ -223,7 +223,7 @@ namespace App.Game
                 UnityEngine.Debug.Log("[SelfTest] アニメ遷移モード: " + _animSelfTestVrm);
             }
 
-            // -selftest-vrm <p1;p2;...> : VRM を順に読み込み、高さ・マテリアルを採点する（task 26）
+            // -selftest-vrm <p1;p2;...> : VRM を順に読み込み、高さ・マテリアルを採点する
             var vrmIdx = Array.IndexOf(cmdArgs, "-selftest-vrm");
             if (vrmIdx >= 0 && vrmIdx + 1 < cmdArgs.Length)
             {
@@ -240,7 +240,7 @@ namespace App.Game
                 UnityEngine.Debug.Log($"[SelfTest] 埋没テストモード: S x={bx} の床に立たせる");
             }
 
-            // -soak [秒] [-soak-settle 秒] [-soak-minutes 分] : 長時間運転で一定間隔ごとに計測ログを出す（task 42）
+            // -soak [秒] [-soak-settle 秒] [-soak-minutes 分] : 長時間運転で一定間隔ごとに計測ログを出す
             var soakIdx = Array.IndexOf(cmdArgs, "-soak");
             if (soakIdx >= 0)
             {
@@ -309,7 +309,7 @@ namespace App.Game
             _remap = gameObject.AddComponent<PadRemapUI>();
             _remap.Completed += OnRemapCompleted;
 
-            // 入力ルーティング（設計書 21 節）。ゲートは Excluded オーバーレイ向けの
+            // 入力ルーティング。ゲートは Excluded オーバーレイ向けの
             // _input.Paused と「再割り当て中」だけ。フルスクリーン等の foreground ゲートは
             // アバターごとに掛ける（留守番の VRM がフルスクリーンアプリの上でも動けるように）
             _router = new AvatarInputRouter(_pads, _settings)
@@ -451,9 +451,9 @@ namespace App.Game
 
         private IEnumerator WaitForStableScreen()
         {
-            // Awake 直後は Screen サイズが 1280x720 になり得る（unity-control-conventions）
+            // Awake 直後は Screen サイズが 1280x720 になり得る
             var lastW = -1; var lastH = -1; var stable = 0; var t = 0f;
-            while (t < 2f)
+            while (t < StableTimeoutSeconds)
             {
                 var w = UnityEngine.Screen.width;
                 var h = UnityEngine.Screen.height;
@@ -461,12 +461,12 @@ namespace App.Game
                 // count. After 2 seconds of unscaled time, startup continues anyway.
                 stable = (w == lastW && h == lastH) ? stable + 1 : 0;
                 lastW = w; lastH = h;
-                if (stable >= 3) break;
+                if (stable >= StableFrames) break;
                 t += Time.unscaledDeltaTime;
                 yield return null;
             }
-            if (stable < 3)
-                UnityEngine.Debug.LogWarning($"[Boot] Screen サイズが {2f} 秒で安定しなかった。続行する");
+            if (stable < StableFrames)
+                UnityEngine.Debug.LogWarning($"[Boot] Screen サイズが {StableTimeoutSeconds} 秒で安定しなかった。続行する");
             // This is recalculated here, after the wait, because the size right after Awake can be
             // a temporary 1280x720.
             _screen.Recalculate();
@@ -515,7 +515,7 @@ namespace App.Game
             if (_remapSelfTest) StartCoroutine(RunRemapSelfTest());
             if (_remapVerify) StartCoroutine(RunRemapVerify());
 
-            // VRM 読み込み。V1 では AvatarRoot 配下へ生成する（設計書 17.5）
+            // VRM 読み込み。V1 では AvatarRoot 配下へ生成する
             var avatarRoot = _playerStub != null ? _playerStub.Find("AvatarRoot") : null;
             if (avatarRoot != null)
             {
@@ -616,8 +616,8 @@ namespace App.Game
         {
             if (_watcher == null || !_screen.IsReady) return;
             // Before the bounds are built, the monitor rect stands in as the build region.
-            var region = _bounds.BoundsRect.IsEmpty ? (RectI?)_screen.MonitorRect : _bounds.BoundsRect;
-            var opt = BuildOptions.Default(region.GetValueOrDefault(), _screen.WorkAreaRect);
+            var region = _bounds.BoundsRect.IsEmpty ? _screen.MonitorRect : _bounds.BoundsRect;
+            var opt = BuildOptions.Default(region, _screen.WorkAreaRect);
             opt.GapTolerancePx = _settings.gapTolerancePx;
             opt.ShrinkRoundedCornersPx = _settings.shrinkRoundedCornersPx;
             opt.AddBounds = true;
@@ -687,7 +687,7 @@ namespace App.Game
             // hold back the reveal.
             MarkAvatarSettled("VRM 読込完了");
 
-            // 小道具。取り付けは VRM の読み込みごと一本道（設計書 23 節 (e)）
+            // 小道具。取り付けは VRM の読み込みごと一本道
             await SetupPropsAsync();
         }
 
@@ -712,7 +712,7 @@ namespace App.Game
                 return;
             }
             // props/*.json を書き換えたあとにアプリを再起動せずに反映する。
-            // 取り付け寸法は props/*.json に入っている（設計書 23.7）ので、定義も読み直す
+            // 取り付け寸法は props/*.json に入っているので、定義も読み直す
             var reloaded = SettingsStore.Load();
             _settings.propProfiles = reloaded.propProfiles;
             _settings.defaultPropId = reloaded.defaultPropId;
@@ -921,7 +921,7 @@ namespace App.Game
             {
                 var task = LoadVrmAsync(path.Trim());
                 while (!task.IsCompleted) yield return null;
-                // 0 / 5 / 30 / 120 フレーム後を採る（task 26: ロード直後の跳ね上がりの確認）
+                // 0 / 5 / 30 / 120 フレーム後を採る（ロード直後の跳ね上がりの確認）
                 int elapsed = 0;
                 // Heights are sampled at 0, 5, 30 and 120 frames after the load, counted from when
                 // the load finished.
@@ -1085,14 +1085,14 @@ namespace App.Game
         }
 
         /// <summary>
-        /// The parameter deliberately shadows the field, so the same logic serves the main player
-        /// and every companion. Each one gets its own respawn action.
+        /// The player is passed in, so the same logic serves the main player and every companion.
+        /// Each one gets its own respawn action.
         /// </summary>
-        private void PushOutIfBuried(PlayerController _player, PlatformGeometry prev, PlatformGeometry now, Action respawn)
+        private void PushOutIfBuried(PlayerController player, PlatformGeometry prev, PlatformGeometry now, Action respawn)
         {
-            if (_player == null || now == null || _screen == null || !_screen.IsReady) return;
+            if (player == null || now == null || _screen == null || !_screen.IsReady) return;
 
-            Vector2 feetW = _player.FeetWorld;
+            Vector2 feetW = player.FeetWorld;
             PointI foot = _screen.ToScreen(feetW);
             // 足元の 2px 上を判定点にする
             PointI probe = new PointI(foot.X, foot.Y - 2);
@@ -1120,10 +1120,10 @@ namespace App.Game
             // 壁コライダーを付けないモードでは横押し出しの候補から外す
             if (!_settings.wallCollision) dL = dR = int.MaxValue;
 
-            float room = _bounds.HalfWidth - _player.CapsuleHalfWidth;
+            float room = _bounds.HalfWidth - player.CapsuleHalfWidth;
             // The 0.02u extra keeps the capsule edge from sitting exactly on the wall it was
             // pushed out of.
-            float clearance = _player.CapsuleHalfWidth + 0.02f;
+            float clearance = player.CapsuleHalfWidth + 0.02f;
             float leftX = dL == int.MaxValue ? 0f : _screen.ToWorld(wl, probe.Y).x - clearance;
             float rightX = dR == int.MaxValue ? 0f : _screen.ToWorld(wr, probe.Y).x + clearance;
             // A sideways target is dropped if it would put the capsule past the world's half
@@ -1146,18 +1146,18 @@ namespace App.Game
             // when distances are equal.
             if (dUp <= dL && dUp <= dR)
             {
-                var targetFeetY = _screen.ToWorld(probe.X, up).y + _player.CapsuleHalfHeight;
-                _player.PushOutTo(new Vector2(_player.transform.position.x, targetFeetY), true);
+                var targetFeetY = _screen.ToWorld(probe.X, up).y + player.CapsuleHalfHeight;
+                player.PushOutTo(new Vector2(player.transform.position.x, targetFeetY), true);
                 UnityEngine.Debug.Log($"[Player] 埋没を上へ押し出した {dUp}px (S y={up})");
             }
             else if (dL <= dR)
             {
-                _player.PushOutTo(new Vector2(leftX, _player.transform.position.y), false);
+                player.PushOutTo(new Vector2(leftX, player.transform.position.y), false);
                 UnityEngine.Debug.Log($"[Player] 埋没を左へ押し出した {dL}px (S x={wl})");
             }
             else
             {
-                _player.PushOutTo(new Vector2(rightX, _player.transform.position.y), false);
+                player.PushOutTo(new Vector2(rightX, player.transform.position.y), false);
                 UnityEngine.Debug.Log($"[Player] 埋没を右へ押し出した {dR}px (S x={wr})");
             }
         }
