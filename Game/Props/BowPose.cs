@@ -49,12 +49,12 @@ namespace App.Game.Props
         /// </summary>
         public static readonly (string Bone, float[] Deg, float Lag)[] Table =
         {
-            ("Spine Twist Left-Right",   new[] { 0f, 0.14f,  0.28f,  0.28f,  0.24f, 0.24f, 0f }, 0.033f),
-            ("Spine Front-Back",         new[] { 0f,-0.02f, -0.05f, -0.05f, -0.02f,-0.02f, 0f }, 0.033f),
-            ("Chest Twist Left-Right",   new[] { 0f, 0.25f,  0.50f,  0.50f,  0.42f, 0.42f, 0f }, 0.066f),
-            ("Chest Front-Back",         new[] { 0f,-0.02f, -0.04f, -0.04f, -0.02f,-0.02f, 0f }, 0.066f),
-            ("Head Turn Left-Right",     new[] { 0f,-0.18f, -0.35f, -0.35f, -0.28f,-0.28f, 0f }, 0.100f),
-            ("Neck Nod Down-Up",         new[] { 0f,-0.02f, -0.04f, -0.04f, -0.02f,-0.02f, 0f }, 0.100f),
+            ("Spine Twist Left-Right",   new[] { 0f, 0.14f,  0.28f,  0.28f,  0.24f, 0.24f, 0f }, LagSpine),
+            ("Spine Front-Back",         new[] { 0f,-0.02f, -0.05f, -0.05f, -0.02f,-0.02f, 0f }, LagSpine),
+            ("Chest Twist Left-Right",   new[] { 0f, 0.25f,  0.50f,  0.50f,  0.42f, 0.42f, 0f }, LagChest),
+            ("Chest Front-Back",         new[] { 0f,-0.02f, -0.04f, -0.04f, -0.02f,-0.02f, 0f }, LagChest),
+            ("Head Turn Left-Right",     new[] { 0f,-0.18f, -0.35f, -0.35f, -0.28f,-0.28f, 0f }, LagHead),
+            ("Neck Nod Down-Up",         new[] { 0f,-0.02f, -0.04f, -0.04f, -0.02f,-0.02f, 0f }, LagHead),
         };
 
         /// <summary>
@@ -74,9 +74,9 @@ namespace App.Game.Props
         {
             if(k == Key.Rest || k == Key.Return)
             {
-                // Rest and Return pass LagHead (0.1) as the forward offset. RightWrist does the
-                // same, so the two hands stay symmetric.
-                return shoulderL + new Vector3(-0.06f, -b.ArmLength * 0.82f, BowPose.LagHead);
+                // Rest and Return use 0.1 as the forward offset. RightWrist does the same, so the
+                // two hands stay symmetric.
+                return shoulderL + new Vector3(-0.06f, -b.ArmLength * 0.82f, 0.1f);
             }
 
             return shoulderL + new Vector3(0.06f, 0.05f, b.ArmLength * 0.88f);
@@ -88,7 +88,7 @@ namespace App.Game.Props
             {
                 case Key.Rest:
                 case Key.Return:
-                    return shoulderR + new Vector3(0.06f, -b.ArmLength * 0.82f, LagHead);
+                    return shoulderR + new Vector3(0.06f, -b.ArmLength * 0.82f, 0.1f);
                 case Key.Raise:
                     // During Raise the right hand follows the left wrist: 0.06 outward, 0.05 up
                     // and 0.12 back from it.
@@ -105,7 +105,7 @@ namespace App.Game.Props
         {
             // For Draw through Zanshin the elbow sits 0.48 of the arm length from the wrist. Raise
             // uses 0.52 measured from the shoulder.
-            float armLen = b.ArmLength * 0.48f;
+            float forearmLen = b.ArmLength * 0.48f;
             switch(k)
             {
                 case Key.Raise:
@@ -113,10 +113,10 @@ namespace App.Game.Props
                         + (new Vector3(0.24f, -0.29f, 0.93f).normalized * (b.ArmLength * 0.52f));
                 case Key.Draw:
                 case Key.Aim:
-                    return wrist + (new Vector3(0.1f, 0.06f, -0.22f).normalized * armLen);
+                    return wrist + (new Vector3(0.1f, 0.06f, -0.22f).normalized * forearmLen);
                 case Key.Loose:
                 case Key.Zanshin:
-                    return wrist + (new Vector3(0.15f, 0.02f, -0.2f).normalized * armLen);
+                    return wrist + (new Vector3(0.15f, 0.02f, -0.2f).normalized * forearmLen);
                 default:
                     return shoulderR;
             }

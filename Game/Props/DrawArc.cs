@@ -3,7 +3,7 @@ using UnityEngine;
 namespace App.Game.Props
 {
     /// <summary>
-    /// 弓を引く時の矢の円弧軌道。矢の芯は X 軸まわりの円弧に沿って動く。
+    /// 抜刀時の刀身の円弧軌道。刀身の芯は X 軸まわりの円弧に沿って動く。
     /// </summary>
     public static class DrawArc
     {
@@ -38,13 +38,13 @@ namespace App.Game.Props
         /// Static initializers run in order, so Radius, ArcCy and ArcCz must stay above these
         /// lines.
         /// </summary>
-        public static readonly float TipClearDegrees = (ArcAngle(DrawArc.BladeLength) - ArcAngle(0f)) * Mathf.Rad2Deg;   // 先端が引き端に達する角
+        public static readonly float TipClearDegrees = (ArcAngle(BladeLength) - ArcAngle(0f)) * Mathf.Rad2Deg;   // 先端が引き端に達する角
 
         /// <summary>
-        /// Adds 0.015 of arc length past TipClearDegrees. 0.015 / 4.63 rad is about 0.19 degrees,
-        /// the same amount as OverDraw.
+        /// Adds OverDraw (0.015) of arc length past TipClearDegrees. 0.015 / 4.63 rad is about 0.19
+        /// degrees.
         /// </summary>
-        public static readonly float FullDrawDegrees = TipClearDegrees + 0.015f / Radius * Mathf.Rad2Deg;
+        public static readonly float FullDrawDegrees = TipClearDegrees + OverDraw / Radius * Mathf.Rad2Deg;
 
         /// <summary>高さ y における弧上の Z。</summary>
         public static float PathZ(float y)
@@ -86,7 +86,7 @@ namespace App.Game.Props
             return Mathf.Max(0f, BladeLength * (1f - Mathf.Clamp01(t)));
         }
 
-        /// <summary>矢の芯の円弧からの最大のずれを返す。</summary>
+        /// <summary>刀身の芯の円弧からの最大のずれを返す。</summary>
         public static float MaxBoreDeviation(int drawSamples = 40, int bladeSamples = 60)
         {
             float maxDev = 0f;
@@ -96,10 +96,9 @@ namespace App.Game.Props
                 Evaluate((float)di / drawSamples, out Vector3 pos, out Quaternion rot);
                 for(int si = 0; si <= bladeSamples; si++)
                 {
-                    // Although named z, this is a height along the blade, passed as y to
-                    // CenterlinePoint.
-                    float z = BladeLength * si / bladeSamples;
-                    float dev = DistanceToCenterline(pos + (rot * CenterlinePoint(z)));
+                    // A height along the blade, passed as y to CenterlinePoint.
+                    float height = BladeLength * si / bladeSamples;
+                    float dev = DistanceToCenterline(pos + (rot * CenterlinePoint(height)));
                     if(dev > maxDev)
                     {
                         maxDev = dev;

@@ -37,9 +37,9 @@ namespace App.Game.Props
             _frames++;
             if (_animator == null) return;
             // 体を動かす前の足の IK 位置と回転を取っておく
-            var footPos = _animator.GetIKPosition(AvatarIKGoal.LeftFoot);
+            var footPosL = _animator.GetIKPosition(AvatarIKGoal.LeftFoot);
             var footPosR = _animator.GetIKPosition(AvatarIKGoal.RightFoot);
-            var footRot = _animator.GetIKRotation(AvatarIKGoal.LeftFoot);
+            var footRotL = _animator.GetIKRotation(AvatarIKGoal.LeftFoot);
             var footRotR = _animator.GetIKRotation(AvatarIKGoal.RightFoot);
             // 体の調整を受け取った時だけ脚を止める
             float footWeight = 0f;
@@ -63,7 +63,7 @@ namespace App.Game.Props
             }
             // These positions were read before the body moved, so pinning to them keeps the feet
             // where the animation put them while the body drops and turns.
-            PinFoot(AvatarIKGoal.LeftFoot, footPos, footRot, footWeight);
+            PinFoot(AvatarIKGoal.LeftFoot, footPosL, footRotL, footWeight);
             PinFoot(AvatarIKGoal.RightFoot, footPosR, footRotR, footWeight);
             Apply(AvatarIKGoal.RightHand, AvatarIKHint.RightElbow);
             Apply(AvatarIKGoal.LeftHand, AvatarIKHint.LeftElbow);

@@ -23,14 +23,13 @@ namespace App.Game.Props
         /// </summary>
         public const int Count = 17;
         /// <summary>
-        /// Per-muscle delays in seconds; the same numbers are written inline in Table rows.
+        /// Per-muscle delays in seconds, used by the Table rows.
         /// </summary>
         public const float LagSpine = 0.033f;
         public const float LagChest = 0.066f;
         public const float LagHead = 0.1f;
         /// <summary>
-        /// Scales that DraftSaya writes as literals; changing these constants alone does not move
-        /// the scabbard.
+        /// Scales DraftSaya uses to pull the scabbard.
         /// </summary>
         public const float SayaPullMeters = 0.1f;
         public const float SayaPullYaw = 55f;
@@ -79,13 +78,13 @@ namespace App.Game.Props
         /// </summary>
         public static readonly (string Muscle, float[] Values, float Lag)[] Table =
         {
-            ("Spine Front-Back",      new[] { -0.04f, -0.06f, -0.02f, 0f, 0f, 0.10f, -0.30f, -0.38f, -0.24f, -0.20f, -0.10f, -0.08f, -0.06f, -0.05f, -0.04f, -0.04f, -0.04f }, 0.033f),
-            ("Spine Left-Right",      new[] {  0.02f,  0.03f,  0.04f,  0.02f, 0.02f, 0.12f, -0.15f, -0.20f, -0.12f, -0.10f, -0.04f, -0.02f,  0f,  0.02f,  0.02f,  0.02f,  0.02f }, 0.033f),
-            ("Spine Twist Left-Right",new[] {  0.20f,  0.24f,  0.10f, -0.06f, -0.08f, 0.28f, -0.22f, -0.30f, -0.18f, -0.14f, 0f,  0.06f,  0.10f, 0.16f,  0.20f,  0.20f,  0.20f }, 0.033f),
-            ("Chest Front-Back",      new[] { -0.03f, -0.05f, -0.02f, 0f, 0f, 0.08f, -0.28f, -0.34f, -0.22f, -0.18f, -0.10f, -0.08f, -0.05f, -0.04f, -0.03f, -0.03f, -0.03f }, 0.066f),
-            ("Chest Twist Left-Right",new[] {  0.30f,  0.36f,  0.14f, -0.10f, -0.12f, 0.42f, -0.34f, -0.42f, -0.26f, -0.20f, 0f,  0.10f,  0.16f, 0.24f,  0.30f,  0.30f,  0.30f }, 0.066f),
-            ("Neck Nod Down-Up",      new[] { -0.03f, -0.05f, -0.02f, 0f, 0f, -0.05f, -0.10f, -0.12f, -0.05f, -0.04f, -0.02f, -0.02f, -0.02f, -0.03f, -0.03f, -0.03f, -0.03f }, 0.100f),
-            ("Head Turn Left-Right",  new[] { -0.20f,  -0.22f, -0.10f, 0.05f, 0.06f, -0.20f, 0.15f,  0.20f, 0.10f,  0.06f, 0f, -0.05f, -0.10f, -0.15f, -0.20f, -0.20f, -0.20f }, 0.100f),
+            ("Spine Front-Back",      new[] { -0.04f, -0.06f, -0.02f, 0f, 0f, 0.10f, -0.30f, -0.38f, -0.24f, -0.20f, -0.10f, -0.08f, -0.06f, -0.05f, -0.04f, -0.04f, -0.04f }, LagSpine),
+            ("Spine Left-Right",      new[] {  0.02f,  0.03f,  0.04f,  0.02f, 0.02f, 0.12f, -0.15f, -0.20f, -0.12f, -0.10f, -0.04f, -0.02f,  0f,  0.02f,  0.02f,  0.02f,  0.02f }, LagSpine),
+            ("Spine Twist Left-Right",new[] {  0.20f,  0.24f,  0.10f, -0.06f, -0.08f, 0.28f, -0.22f, -0.30f, -0.18f, -0.14f, 0f,  0.06f,  0.10f, 0.16f,  0.20f,  0.20f,  0.20f }, LagSpine),
+            ("Chest Front-Back",      new[] { -0.03f, -0.05f, -0.02f, 0f, 0f, 0.08f, -0.28f, -0.34f, -0.22f, -0.18f, -0.10f, -0.08f, -0.05f, -0.04f, -0.03f, -0.03f, -0.03f }, LagChest),
+            ("Chest Twist Left-Right",new[] {  0.30f,  0.36f,  0.14f, -0.10f, -0.12f, 0.42f, -0.34f, -0.42f, -0.26f, -0.20f, 0f,  0.10f,  0.16f, 0.24f,  0.30f,  0.30f,  0.30f }, LagChest),
+            ("Neck Nod Down-Up",      new[] { -0.03f, -0.05f, -0.02f, 0f, 0f, -0.05f, -0.10f, -0.12f, -0.05f, -0.04f, -0.02f, -0.02f, -0.02f, -0.03f, -0.03f, -0.03f, -0.03f }, LagHead),
+            ("Head Turn Left-Right",  new[] { -0.20f,  -0.22f, -0.10f, 0.05f, 0.06f, -0.20f, 0.15f,  0.20f, 0.10f,  0.06f, 0f, -0.05f, -0.10f, -0.15f, -0.20f, -0.20f, -0.20f }, LagHead),
         };
 
         public static readonly Vector3 NuketsukeAxis = new Vector3(0.64086f, 0.42262f, 0.64086f).normalized;
@@ -164,12 +163,12 @@ namespace App.Game.Props
         {
             // The pull tilts the worn scabbard: pitch and yaw first, then the wear angle, then
             // roll about the scabbard's own axis. Pull 0 leaves the plain wear rotation.
-            sayaRotation = Quaternion.Euler(-22f * pull, 55f * pull, 0f) * Quaternion.Euler(WearEuler) * Quaternion.Euler(0f, 45f * pull, 0f);
+            sayaRotation = Quaternion.Euler(-SayaPullPitch * pull, SayaPullYaw * pull, 0f) * Quaternion.Euler(WearEuler) * Quaternion.Euler(0f, SayaPullRoll * pull, 0f);
             var up = sayaRotation * Vector3.up;
             var wearDrift = Quaternion.Euler(WearEuler) * Vector3.up;
             // At pull 1 the origin slides 0.1 m along the worn axis.
-            sayaOrigin = body.Hip + WearOffsetFromHip + wearDrift * (0.100f * pull);
-            koiguchi = sayaOrigin + up * 0.055f;
+            sayaOrigin = body.Hip + WearOffsetFromHip + wearDrift * (SayaPullMeters * pull);
+            koiguchi = sayaOrigin + up * KoiguchiFromOrigin;
             DrawArc.Evaluate(1f, out _, out var draftedRotation);
             // The grip direction points back along the fully drawn blade, from the mouth toward
             // the scabbard.
@@ -200,8 +199,8 @@ namespace App.Game.Props
             {
                 // The grip sits at NotoFull minus notoContact out from the mouth line. At
                 // notoContact 0.785 it is exactly at the mouth.
-                var bristleTop = koiguchiLine + -gripDirection * (NotoFull - notoContact);
-                bladeGrip = Vector3.Lerp(bladeGrip, bristleTop, notoBlend);
+                var notoGrip = koiguchiLine + -gripDirection * (NotoFull - notoContact);
+                bladeGrip = Vector3.Lerp(bladeGrip, notoGrip, notoBlend);
                 bladeRotation = Quaternion.Slerp(bladeRotation, sayaRotation * ExitRotation, notoBlend);
             }
 
@@ -229,11 +228,11 @@ namespace App.Game.Props
 
         public static float Sample(float[] values, float time)
         {
-            // Clamps the time to 0..Length. The loop stops at 15 so that i+1 never passes the last
-            // key.
+            // Clamps the time to 0..Length. The loop stops at Count - 2 so that i+1 never passes
+            // the last key.
             time = Mathf.Clamp(time, Times[0], Times[Count - 1]);
             var i = 0;
-            while (i < 15 && time > Times[i + 1]) { i++; }
+            while (i < Count - 2 && time > Times[i + 1]) { i++; }
             var span = Times[i + 1] - Times[i];
             // A zero-length span returns the left key value and avoids dividing by zero.
             var u = span > 1e-5f ? (time - Times[i]) / span : 0f;
@@ -335,10 +334,10 @@ namespace App.Game.Props
             // stay in step.
             if (time >= Times[5] && time <= Times[9])
             {
-                var v32Progress = SwingProgress(time);
-                dropMeters = SwingPath.SampleDrop(v32Progress);
-                yawDegrees = SwingPath.SampleYaw(v32Progress);
-                pitchDegrees = SwingPath.SampleLean(v32Progress);
+                var swingProgress = SwingProgress(time);
+                dropMeters = SwingPath.SampleDrop(swingProgress);
+                yawDegrees = SwingPath.SampleYaw(swingProgress);
+                pitchDegrees = SwingPath.SampleLean(swingProgress);
             }
             else
             {

@@ -26,7 +26,7 @@ namespace App.Game.Props
             propId ??= "";
             pad ??= "";
             bindings ??= new List<PropBinding>();
-            foreach (var p in bindings) p?.FillMissing();
+            foreach (var b in bindings) b?.FillMissing();
         }
     }
 }

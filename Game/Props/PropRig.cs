@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using SettingsArm = global::App.Game.Settings.AppSettings;
+using App.Game.Settings;
 
 /// <summary>
 /// キャラの手に小道具を持たせ、腰に収納できるようにする。
@@ -69,8 +69,8 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
     private int _swingStateHash;
     private float SwingSeconds => _swingAction != null ? _swingAction.seconds : SwingPose.Length;
     private float _gripWeight;
-    private PropRig.Phase _phase = PropRig.Phase.Sheathed;
-    private float _u;
+    private Phase _phase = Phase.Sheathed;
+    private float _drawProgress;
     private int _stanceLayer = -1;
     private PropStanceDef? _stance;
     private int _stanceStateHash;
@@ -93,9 +93,9 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
     private float _armWatchCooldown;
 
     public bool IsReady => _katana != null;
-    public PropRig.Phase Current => _phase;
-    public float Progress => _u;
-    public bool IsDrawn => _phase == PropRig.Phase.Held;
+    public Phase Current => _phase;
+    public float Progress => _drawProgress;
+    public bool IsDrawn => _phase == Phase.Held;
     public bool HasSaya => _saya != null;
     public bool IsSwinging => _swingTime >= 0f;
     public bool InStance => _stanceWeightApplied > 0.001f;
@@ -117,10 +117,10 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         if (!PathCuts(_swingAction, _swingTime)) return false;
         // With a holster, no blade is reported while it is still inside the arc part of the draw,
         // below ArcFraction.
-        if (_saya != null && _u < ArcFraction) return false;   // 鞘の中では当たり判定も出さない
+        if (_saya != null && _drawProgress < ArcFraction) return false;   // 鞘の中では当たり判定も出さない
         grip = _katana.position;
         // The tip is 0.8 units along the blade's up axis, scaled by the prop's lossy x scale.
-        tip = grip + _katana.up * (0.8f * _katana.lossyScale.x);
+        tip = grip + _katana.up * (SwingPath.GripToTip * _katana.lossyScale.x);
         return true;
     }
 
@@ -143,7 +143,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
             if (_katana == null || !_visible) return IdleLimbs.None;
             // During a stance or a swing, both hands count as busy, even for a one-handed hold.
             if (InStance || IsSwinging) return IdleLimbs.BothHands;
-            if (_phase == PropRig.Phase.Sheathed) return IdleLimbs.None;
+            if (_phase == Phase.Sheathed) return IdleLimbs.None;
             return _hold?.bone == "LeftHand" ? IdleLimbs.LeftHand : IdleLimbs.RightHand;
         }
     }
@@ -153,7 +153,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
     /// </summary>
     public async Task<bool> SetupAsync(
         GameObject vrmGameObject,
-        SettingsArm settings,
+        AppSettings settings,
         PropDefinition def,
         CancellationToken ct = default)
     {
@@ -212,13 +212,13 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
             _saya.SetParent(_propRoot, false);
             // Only a loaded holster starts sheathed. Without one the prop is permanently held at
             // progress 1, and Draw and Sheathe become no-ops.
-            _phase = PropRig.Phase.Sheathed;
-            _u = 0f;
+            _phase = Phase.Sheathed;
+            _drawProgress = 0f;
         }
         else
         {
-            _phase = PropRig.Phase.Held;
-            _u = 1f;
+            _phase = Phase.Held;
+            _drawProgress = 1f;
         }
 
         _chestBone = animator.GetBoneTransform(HumanBodyBones.UpperChest)
@@ -317,7 +317,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         // The stature ratio is hip height over the 0.901 m baseline. A hip at 0.80 m gives about
         // 0.888. Hip heights of 0.1 m or below fall back to 1, which keeps the ratio from
         // collapsing toward zero.
-        _statureRatio = hipY > SwingBlendSeconds
+        _statureRatio = hipY > 0.1f
             ? hipY / 0.901f
             : 1f;
         _body = MeasureBody();
@@ -362,13 +362,13 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
             Transform? t = _animator.GetBoneTransform(b);
             return t == null ? Vector3.zero : _charRoot.InverseTransformPoint(t.position);
         }
-        Vector3 hand = L(HumanBodyBones.LeftHand);
+        Vector3 leftHand = L(HumanBodyBones.LeftHand);
         Vector3 shR = L(HumanBodyBones.RightUpperArm);
         Vector3 elR = L(HumanBodyBones.RightLowerArm);
         Vector3 wrR = L(HumanBodyBones.RightHand);
         // This measures the left hand's distance to both segments of the right arm. Only a hand
         // closer than 15 cm raises the warning, and then no more than once every 2 seconds.
-        float d = Mathf.Min(PointSegment(hand, shR, elR), PointSegment(hand, elR, wrR));
+        float d = Mathf.Min(PointSegment(leftHand, shR, elR), PointSegment(leftHand, elR, wrR));
         if (d >= 0.15f) return;
         _armWatchCooldown = 2f;
         float grip = _gripLayer >= 0 ? _animator.GetLayerWeight(_gripLayer) : 0f;
@@ -377,7 +377,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
             $"[ArmWatch] 左手が右腕まで {d:F3}m。" +
             $"phase={_phase} swinging={IsSwinging} " +
             $"レイヤー重み[握り={grip:F2} 斬撃={swing:F2}] " +
-            $"左手={hand} 右肩={shR} 右肘={elR} 右手={wrR}");
+            $"左手={leftHand} 右肩={shR} 右肘={elR} 右手={wrR}");
     }
 
     private static float PointSegment(Vector3 p, Vector3 a, Vector3 b)
@@ -462,21 +462,21 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
 
     public void Draw()
     {
-        if (_saya == null || _phase == PropRig.Phase.Held || _phase == PropRig.Phase.Drawing) return;
-        _phase = PropRig.Phase.Drawing;
+        if (_saya == null || _phase == Phase.Held || _phase == Phase.Drawing) return;
+        _phase = Phase.Drawing;
     }
 
     public void Sheathe()
     {
-        if (_saya == null || _phase == PropRig.Phase.Sheathed || _phase == PropRig.Phase.Sheathing) return;
+        if (_saya == null || _phase == Phase.Sheathed || _phase == Phase.Sheathing) return;
         // Sheathing cancels any swing in progress.
         _swingTime = -1f;
-        _phase = PropRig.Phase.Sheathing;
+        _phase = Phase.Sheathing;
     }
 
     public void Toggle()
     {
-        if (_phase == PropRig.Phase.Held || _phase == PropRig.Phase.Drawing) Sheathe();
+        if (_phase == Phase.Held || _phase == Phase.Drawing) Sheathe();
         else Draw();
     }
 
@@ -832,8 +832,8 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
             return;
         }
         float step = _drawSeconds > 0f ? deltaTime / _drawSeconds : 1f;
-        if (_phase == PropRig.Phase.Drawing) SetDrawProgress(_u + step);
-        else if (_phase == PropRig.Phase.Sheathing) SetDrawProgress(_u - step);
+        if (_phase == Phase.Drawing) SetDrawProgress(_drawProgress + step);
+        else if (_phase == Phase.Sheathing) SetDrawProgress(_drawProgress - step);
     }
 
     private void SetDrawProgress(float progress)
@@ -841,13 +841,13 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         float clamped = Mathf.Clamp01(progress);
         // Edges use a tolerance of 1e-6 so that a progress value which has not changed leaves the
         // phase as it is. The phase is forced only at the ends, 0 and 1.
-        bool risingEdge = clamped > _u + 1e-6f;
-        bool fallingEdge = clamped < _u - 1e-6f;
-        _u = clamped;
-        if (_u >= 1f) _phase = PropRig.Phase.Held;
-        else if (_u <= 0f) _phase = PropRig.Phase.Sheathed;
-        else if (risingEdge) _phase = PropRig.Phase.Drawing;
-        else if (fallingEdge) _phase = PropRig.Phase.Sheathing;
+        bool risingEdge = clamped > _drawProgress + 1e-6f;
+        bool fallingEdge = clamped < _drawProgress - 1e-6f;
+        _drawProgress = clamped;
+        if (_drawProgress >= 1f) _phase = Phase.Held;
+        else if (_drawProgress <= 0f) _phase = Phase.Sheathed;
+        else if (risingEdge) _phase = Phase.Drawing;
+        else if (fallingEdge) _phase = Phase.Sheathing;
     }
 
     private void UpdateGrip(float deltaTime)
@@ -855,7 +855,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         if (_gripLayer < 0 || _animator == null) return;
         // The grip stays closed whenever the blade is out or a stance is active, and opens only
         // when sheathed with no stance.
-        float target = (_phase == PropRig.Phase.Sheathed && !InStance) ? 0f : 1f;
+        float target = (_phase == Phase.Sheathed && !InStance) ? 0f : 1f;
         float step = deltaTime / GripFadeSeconds;
         _gripWeight = Mathf.MoveTowards(_gripWeight, target, step);
         _animator.SetLayerWeight(_gripLayer, _gripWeight);
@@ -919,11 +919,11 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         Vector3 wearPos = _wear!.position;
         // The holster slides along its own up axis by up to 0.1, scaled by the pull, and is tilted
         // by up to -22, 55 and 45 degrees while the iai pull is applied.
-        if (pull > 0f) wearPos += worn * Vector3.up * (SwingBlendSeconds * pull);
+        if (pull > 0f) wearPos += worn * Vector3.up * (IaiPath.SayaPullMeters * pull);
         rot = carry
-              * Quaternion.Euler(-22f * pull, 55f * pull, 0f)
+              * Quaternion.Euler(-IaiPath.SayaPullPitch * pull, IaiPath.SayaPullYaw * pull, 0f)
               * worn
-              * Quaternion.Euler(0f, 45f * pull, 0f);
+              * Quaternion.Euler(0f, IaiPath.SayaPullRoll * pull, 0f);
         // The wear offset is scaled by the hip bone's lossy scale, so it is authored in unscaled
         // metres.
         pos = _hipBone.position + carry * (wearPos * _hipBone.lossyScale.x);
@@ -956,15 +956,15 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
             return true;
         }
         // 抜刀の弧は鞘に沿わせ、終わりで手の姿勢へ受け渡す。
-        float sheathed = Mathf.Clamp01(_u / ArcFraction);
-        float grip = Mathf.Clamp01((_u - ArcFraction) / (1f - ArcFraction));
+        float sheathed = Mathf.Clamp01(_drawProgress / ArcFraction);
+        float grip = Mathf.Clamp01((_drawProgress - ArcFraction) / (1f - ArcFraction));
         // Smoothstep eases the handover so the blade neither jumps off the holster nor snaps into
         // the hand. For example, grip 0.5 stays 0.5, while grip 0.25 becomes about 0.156.
         grip = grip * grip * (3f - 2f * grip);
         EvaluateDraw(sheathed, out Vector3 drawPos, out Quaternion drawRot);
         Quaternion sayaRot;
         Vector3 sayaPos;
-        SayaPose(out Vector3 root, out sayaRot);
+        SayaPose(out _, out sayaRot);
         sayaPos = SayaPoint(drawPos);
         Quaternion drawWorldRot = sayaRot * drawRot;
         // From here on the blade moves from the holster point to the blended hand or swing pose.
@@ -1032,7 +1032,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         positionWeight = rotationWeight = hintWeight = 0f;
         if (_katana == null) return false;
         // No goals are produced while sheathed, unless a stance is active.
-        if (_phase == PropRig.Phase.Sheathed && !InStance) return false;
+        if (_phase == Phase.Sheathed && !InStance) return false;
 
         float stance = StanceHandWeight();
 
@@ -1062,10 +1062,10 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
             }
 
             // 抜き終えた後はアニメに任せ、抜刀・納刀の途中だけ手を柄へ運ぶ。
-            if (_phase == PropRig.Phase.Held) return false;
+            if (_phase == Phase.Held) return false;
             // The hand reaches the hilt during the first quarter of the draw progress. For
-            // example, _u = 0.1 gives weight 0.4.
-            float q = Mathf.Clamp01(Mathf.Min(_u * 4f, 1f));
+            // example, _drawProgress = 0.1 gives weight 0.4.
+            float q = Mathf.Clamp01(Mathf.Min(_drawProgress * 4f, 1f));
             if (q <= 0f) return false;
             GripToHand(_katana.position, _katana.rotation, mirror: false, out position, out rotation);
             positionWeight = q;
@@ -1075,7 +1075,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         }
 
         // The left hand follows the swing at 75% of the right hand's IK weight.
-        float swingLeft = PathDrivesHands && _leftHandBone != null ? SwingIkWeight() * 0.75f : 0f;
+        float swingLeft = PathDrivesHands && _leftHandBone != null ? SwingIkWeight() * LeftHandIkWeight : 0f;
         if (swingLeft > 0.001f && _charRoot != null)
         {
             if (!ComputeSwordPose(out Vector3 gp, out Quaternion gr)) return false;
@@ -1088,7 +1088,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
                 float on = IaiPath.LeftOnGripAt(_swingTime);
                 // In iai, the left hand moves from the holster mouth onto the grip as the clip
                 // advances.
-                leftHandGrip = Vector3.Lerp(SayaPoint(new Vector3(0f, 0.075f, 0f)), leftHandGrip, on);
+                leftHandGrip = Vector3.Lerp(SayaPoint(new Vector3(0f, StancePose.SayaMouthOffsetY, 0f)), leftHandGrip, on);
             }
             GripToHand(leftHandGrip, gr, mirror: true, out position, out rotation);
             positionWeight = swingLeft;
@@ -1103,12 +1103,12 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
             if (!ComputeSwordPose(out Vector3 gp, out Quaternion gr)) return false;
             var off = new Vector3(0f, LeftGripOffsetY, 0f) * _charRoot.lossyScale.x;
             Vector3 leftHandGrip = gp + gr * off;
-            Vector3 shown = _saya != null ? SayaPoint(new Vector3(0f, 0.075f, 0f)) : leftHandGrip;
+            Vector3 shown = _saya != null ? SayaPoint(new Vector3(0f, StancePose.SayaMouthOffsetY, 0f)) : leftHandGrip;
             // In a keyed stance, the left hand travels from the holster to the grip with draw
             // progress.
-            GripToHand(Vector3.Lerp(shown, leftHandGrip, Mathf.Clamp01(_u)), gr,
+            GripToHand(Vector3.Lerp(shown, leftHandGrip, Mathf.Clamp01(_drawProgress)), gr,
                 mirror: true, out position, out rotation);
-            positionWeight = stance * 0.75f;
+            positionWeight = stance * LeftHandIkWeight;
             elbowHint = ElbowHint(-1f);
             hintWeight = positionWeight;
             return true;
@@ -1187,7 +1187,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         // The elbow hint sits 0.38 to the side given by the sign of side, 0.12 down and 0.1
         // forward of the chest. It is in the avatar's frame, scaled by the anchor's lossy scale.
         return anchor.position + currentVrmRot
-               * new Vector3(side * ElbowHintSide, -0.12f, SwingBlendSeconds) * scale;
+               * new Vector3(side * ElbowHintSide, -0.12f, 0.1f) * scale;
     }
 
     /// <summary>手の姿勢へ振りの軌道を混ぜた位置・姿勢。軌道の無い振りでは何もしない。</summary>
@@ -1271,13 +1271,13 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         rot = Quaternion.identity;
         if (_saya == null || _katana == null) return false;
         if (!SayaPose(out Vector3 sayaPos, out Quaternion sayaRot)) return false;
-        DrawArc.Evaluate(1f, out Vector3 noteLocal, out Quaternion noteRot);
-        rot = sayaRot * noteRot;
-        Vector3 noteWorld = sayaPos + sayaRot * (noteLocal * _saya.lossyScale.x);
+        DrawArc.Evaluate(1f, out Vector3 notoLocal, out Quaternion notoRot);
+        rot = sayaRot * notoRot;
+        Vector3 notoWorld = sayaPos + sayaRot * (notoLocal * _saya.lossyScale.x);
         Vector3 upWorld = rot * Vector3.up;
         // The blade is pushed out of the holster mouth along its own up axis by 0.785 minus
         // contact, in blade scale.
-        pos = noteWorld + upWorld * ((0.785f - contact) * _katana.lossyScale.x);
+        pos = notoWorld + upWorld * ((IaiPath.NotoFull - contact) * _katana.lossyScale.x);
         return true;
     }
 
@@ -1581,7 +1581,7 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
                       $"重み={_stanceWeightApplied:F2} 姿勢={_stanceKey} " +
                       $"仰角={AimDegrees:F0}度 後傾={StancePose.AimLeanDegrees(AimDegrees):F0}度 " +
                       $"レイヤー={(_stanceLayer >= 0 ? _animator!.GetLayerWeight(_stanceLayer) : 0f):F2}");
-        Debug.Log($"[PropDiag] phase={_phase} u={_u:F2} grip={_gripWeight:F2} " +
+        Debug.Log($"[PropDiag] phase={_phase} u={_drawProgress:F2} grip={_gripWeight:F2} " +
                   $"レイヤー重み[{layers}] swinging={IsSwinging} ik={(_ik != null ? "あり" : "なし")}");
     }
 
@@ -1644,8 +1644,8 @@ public sealed class PropRig : IDisposable, HandIkRelay.IIkGoalSource
         }
         _handRef = Quaternion.identity;
         _hipRef = Quaternion.identity;
-        _phase = PropRig.Phase.Sheathed;
-        _u = 0f;
+        _phase = Phase.Sheathed;
+        _drawProgress = 0f;
         _loader.Dispose();
     }
 

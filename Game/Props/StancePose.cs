@@ -93,10 +93,9 @@ namespace App.Game.Props
             float t = Mathf.Clamp01(Mathf.Clamp01(s) * (int)Katana.Iai);
             bladeAxis = Vector3.Slerp(BladeAxis(Katana.Hasso), BladeAxis(Katana.Chudan), t).normalized;
             Vector3 local = Vector3.Lerp(SolvePivot(body, Katana.Hasso), SolvePivot(body, Katana.Chudan), t);
-            Vector3 ps    = body.ShoulderCenter + local * body.ArmLength;
-            // 0.14 equals SwingPath.HandSpacing, so the grip sits one hand spacing along the blade
-            // from the pivot.
-            grip          = ps + bladeAxis * 0.14f;
+            Vector3 pivot = body.ShoulderCenter + local * body.ArmLength;
+            // The grip sits one hand spacing along the blade from the pivot.
+            grip          = pivot + bladeAxis * SwingPath.HandSpacing;
         }
 
         /// <summary>体の実サイズから両手の中心点を解く (body が無効なら既定値)。</summary>
@@ -111,17 +110,17 @@ namespace App.Game.Props
             // Iai ignores the shoulder solve and is placed relative to the hip only.
             if (k == Katana.Iai) return body.Hip + IaiRightWristFromHip * body.ArmLength;
             Vector3 axis = BladeAxis(k).normalized;
-            // This is the right-hand grip (pivot + 0.14 along the axis) pulled back by 0.06, the
-            // SwingPath.WristBackFromGrip value.
-            return body.ShoulderCenter + SolvePivot(body, k) * body.ArmLength + axis * 0.14f - axis * 0.06f;
+            // This is the right-hand grip (pivot + HandSpacing along the axis) pulled back by
+            // WristBackFromGrip.
+            return body.ShoulderCenter + SolvePivot(body, k) * body.ArmLength + axis * SwingPath.HandSpacing - axis * SwingPath.WristBackFromGrip;
         }
 
         public static Vector3 LeftWrist(in SwingPath.Body body, Katana k)
         {
             if (k == Katana.Iai) return body.Hip + IaiLeftWristFromHip * body.ArmLength;
             Vector3 axis = BladeAxis(k).normalized;
-            // The left hand sits at the pivot, pulled back by the same 0.06.
-            return body.ShoulderCenter + SolvePivot(body, k) * body.ArmLength - axis * 0.06f;
+            // The left hand sits at the pivot, pulled back by the same WristBackFromGrip.
+            return body.ShoulderCenter + SolvePivot(body, k) * body.ArmLength - axis * SwingPath.WristBackFromGrip;
         }
 
         /// <summary>形ごとに刀を抜いているか。</summary>
@@ -202,7 +201,7 @@ namespace App.Game.Props
         }
 
         // 形ごとの筋肉値 (八相・中段・居合)。
-        public static readonly System.ValueTuple<string, float[]>[] Table =
+        public static readonly (string, float[])[] Table =
         {
             ("Spine Front-Back",      new[] { 0.05f, -0.05f, -0.04f }),
             ("Spine Left-Right",      new[] { 0.08f,  0.00f,  0.02f }),

@@ -28,7 +28,7 @@ namespace App.Game.Props
         public static float Value(string muscle, Key key)
         {
             // Linear scan with exact name matching. An unknown name gives 0 for every key.
-            foreach (System.ValueTuple<string, float[], float> row in Table)
+            foreach (var row in Table)
             {
                 if (row.Item1 == muscle) return row.Item2[(int)key];
             }
@@ -46,7 +46,7 @@ namespace App.Game.Props
         public static readonly float[] Times = { 0f, 0.42f, 0.54f, 0.7f, 0.75f, 0.88f, 1.2f };
 
         // 筋肉名・キーごとの値・遅れ。
-        public static readonly System.ValueTuple<string, float[], float>[] Table =
+        public static readonly (string, float[], float)[] Table =
         {
             ("Spine Front-Back",       new[] { 0.05f,  0.10f,  0.10f, -0.30f, -0.38f, -0.24f, 0f }, LagSpine),
             ("Spine Left-Right",       new[] { 0.08f,  0.12f,  0.12f, -0.15f, -0.20f, -0.12f, 0f }, LagSpine),

@@ -78,10 +78,10 @@ namespace App.Game.Props
             // every angle array.
             foreach (var (name, angle, _) in SwingPose.Table)
             {
-                int mm = Array.IndexOf(HumanTrait.MuscleName, name);
+                int muscleIndex = Array.IndexOf(HumanTrait.MuscleName, name);
                 // An unknown muscle name is logged and skipped, and that muscle stays at zero.
-                if (mm < 0) { Debug.LogError($"[Sim] マッスル名が不正: {name}"); continue; }
-                _pose.muscles[mm] = angle[(int)key];
+                if (muscleIndex < 0) { Debug.LogError($"[Sim] マッスル名が不正: {name}"); continue; }
+                _pose.muscles[muscleIndex] = angle[(int)key];
             }
             // 腰の位置と向きは固定する
             _pose.bodyPosition = new Vector3(0f, 0.901f, 0f);
@@ -102,8 +102,8 @@ namespace App.Game.Props
             if (muscles != null)
                 foreach (var kv in muscles)
                 {
-                    int mm = Array.IndexOf(HumanTrait.MuscleName, kv.Key);
-                    if (mm >= 0) _pose.muscles[mm] = kv.Value;
+                    int muscleIndex = Array.IndexOf(HumanTrait.MuscleName, kv.Key);
+                    if (muscleIndex >= 0) _pose.muscles[muscleIndex] = kv.Value;
                     else Debug.LogError($"[Sim] マッスル名が不正: {kv.Key}");
                 }
             _pose.bodyPosition = new Vector3(0f, 0.901f, 0f);
@@ -153,8 +153,8 @@ namespace App.Game.Props
                 if (src == null) return;
                 foreach (var kv in src)
                 {
-                    int m = Array.IndexOf(HumanTrait.MuscleName, kv.Key);
-                    if (m >= 0) _pose.muscles[m] = kv.Value[key];
+                    int muscleIndex = Array.IndexOf(HumanTrait.MuscleName, kv.Key);
+                    if (muscleIndex >= 0) _pose.muscles[muscleIndex] = kv.Value[key];
                 }
             }
             _handler.GetHumanPose(ref _pose);
@@ -280,28 +280,28 @@ namespace App.Game.Props
         private float[] DescendFrom(float[] start, Vector3 target, string side, HumanBodyBones bone,
             Dictionary<string, float[]> baseMuscles, int key,
             HumanBodyBones elbowBone, Vector3? elbowTarget, float elbowWeight,
-            string[] muscles, int stretchIdx, out float best)
+            string[] muscles, int stretchIdx, out float bestErr)
         {
             var v = (float[])start.Clone();
             // The step starts at 0.4 and halves on each pass with no gain. After 8 such halvings
             // it reaches 0.0016, below 0.002, and the loop stops. The whole loop is capped at 12
             // passes.
             float step = 0.4f;
-            best = Evaluate(v, target, side, bone, baseMuscles, key, elbowBone, elbowTarget, elbowWeight, muscles, stretchIdx);
+            bestErr = Evaluate(v, target, side, bone, baseMuscles, key, elbowBone, elbowTarget, elbowWeight, muscles, stretchIdx);
             for (int iter = 0; iter < 12; iter++)
             {
                 bool improved = false;
                 for (int m = 0; m < v.Length; m++)
                     foreach (float d in new[] { step, -step })
                     {
-                        var w = (float[])v.Clone();
+                        var trial = (float[])v.Clone();
                         // Muscle values are kept inside the valid range of -1 to 1.
-                        w[m] = Mathf.Clamp(w[m] + d, -1f, 1f);
-                        float e = Evaluate(w, target, side, bone, baseMuscles, key, elbowBone, elbowTarget, elbowWeight, muscles, stretchIdx);
+                        trial[m] = Mathf.Clamp(trial[m] + d, -1f, 1f);
+                        float err = Evaluate(trial, target, side, bone, baseMuscles, key, elbowBone, elbowTarget, elbowWeight, muscles, stretchIdx);
                         // A change must beat the best by more than 1e-5, so float noise cannot
                         // keep the loop accepting moves. An accepted move also changes the base
                         // for the muscles tried after it in the same pass.
-                        if (e < best - 1e-5f) { best = e; v = w; improved = true; }
+                        if (err < bestErr - 1e-5f) { bestErr = err; v = trial; improved = true; }
                     }
                 if (!improved) step *= 0.5f;
                 if (step < 0.002f) break;
@@ -316,15 +316,15 @@ namespace App.Game.Props
         {
             ApplyMuscles(v, side, baseMuscles, key, muscles);
             float err = Vector3.Distance(Bone(bone).position, target);
-            float st = stretchIdx >= 0 ? v[stretchIdx] : 0f;
+            float stretch = stretchIdx >= 0 ? v[stretchIdx] : 0f;
             // Forearm Stretch above 0.88 adds a penalty. For example 0.94 adds (0.94 - 0.88) * 2 =
             // 0.12 to the distance error.
-            float limit = st > 0.88f ? (st - 0.88f) * 2f : 0f; // 完全伸展に寄りすぎを避ける
+            float stretchPenalty = stretch > 0.88f ? (stretch - 0.88f) * 2f : 0f; // 完全伸展に寄りすぎを避ける
             if (elbowTarget.HasValue && elbowWeight > 0f)
                 err += elbowWeight * Vector3.Distance(Bone(elbowBone).position, elbowTarget.Value);
             // The error is in metres of wrist distance, plus the weighted elbow distance, plus the
             // stretch penalty.
-            return err + limit;
+            return err + stretchPenalty;
         }
 
         /// <summary>
@@ -341,15 +341,15 @@ namespace App.Game.Props
             if (baseMuscles != null)
                 foreach (var kv in baseMuscles)
                 {
-                    int mm = Array.IndexOf(HumanTrait.MuscleName, kv.Key);
+                    int muscleIndex = Array.IndexOf(HumanTrait.MuscleName, kv.Key);
                     // Base values go first and the solved arm values go on top, so an arm muscle
                     // in baseMuscles is overridden.
-                    if (mm >= 0) _pose.muscles[mm] = kv.Value[key];
+                    if (muscleIndex >= 0) _pose.muscles[muscleIndex] = kv.Value[key];
                 }
             for (int m = 0; m < muscles.Length; m++)
             {
-                int mm = Array.IndexOf(HumanTrait.MuscleName, side + muscles[m]);
-                if (mm >= 0) _pose.muscles[mm] = v[m];
+                int muscleIndex = Array.IndexOf(HumanTrait.MuscleName, side + muscles[m]);
+                if (muscleIndex >= 0) _pose.muscles[muscleIndex] = v[m];
             }
             _pose.bodyPosition = new Vector3(0f, 0.901f, 0f);
             _pose.bodyRotation = Quaternion.identity;
