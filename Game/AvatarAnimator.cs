@@ -63,10 +63,10 @@ namespace App.Game
         readonly float _moveSpeedForCheck;
 
         /// <summary>走る clip の歩幅を、そのアバターの脚長に当てたときの想定速度（<see cref="RunSpeedMatch.Reference"/>）。</summary>
-        float _runReference = 6f;
+        float _runReference = RunSpeedMatch.AuthoredSpeed;
 
         /// <summary>歩く clip に対しての想定速度（<see cref="RunSpeedMatch.WalkReference"/>）。</summary>
-        float _walkReference = 1.3f;
+        float _walkReference = RunSpeedMatch.AuthoredWalkSpeed;
 
         /// <summary>待機しぐさをいつ再生するかを決める方。</summary>
         public IdleFidgetDirector Fidgets { get; } = new IdleFidgetDirector();
@@ -228,8 +228,8 @@ namespace App.Game
             if (!Mathf.Approximately(before, _runReference))
             {
                 Debug.Log($"[Anim] 速度合わせ: 脚長={legLength:F3}u "
-                          + $"(生成時 {0.84f:F3}u, "
-                          + $"比 {legLength / 0.84f:F3}) "
+                          + $"(生成時 {RunSpeedMatch.AuthoredLegLength:F3}u, "
+                          + $"比 {legLength / RunSpeedMatch.AuthoredLegLength:F3}) "
                           + $"-> Run の想定速度 {_runReference:F2} u/s");
             }
         }
@@ -244,8 +244,8 @@ namespace App.Game
             _speedMatchPresent = false;
             // These restore the same defaults as the field initialisers, so an unbound instance
             // behaves the same as a new one.
-            _runReference = 6f;
-            _walkReference = 1.3f;
+            _runReference = RunSpeedMatch.AuthoredSpeed;
+            _walkReference = RunSpeedMatch.AuthoredWalkSpeed;
         }
 
         /// <summary>
@@ -325,12 +325,12 @@ namespace App.Game
 
             // Shares of missing bones are dropped and the rest renormalised, so the whole chain
             // still turns by the full angle. If none of the bones is found, nothing is applied.
-            float share = 0f;
+            float totalShare = 0f;
             foreach (var (bone, s) in TwistChain)
             {
-                if (_animator.GetBoneTransform(bone) != null) share += s;
+                if (_animator.GetBoneTransform(bone) != null) totalShare += s;
             }
-            if (share <= 0f) return;
+            if (totalShare <= 0f) return;
 
             foreach (var (bone, s) in TwistChain)
             {
@@ -341,7 +341,7 @@ namespace App.Game
                 // with all five bones present the shares sum to 1.00 and Head gets 0.24 of the
                 // angle. Without UpperChest the sum is 0.76, so Spine gets 0.14/0.76, about 18% of
                 // the angle.
-                t.rotation = Quaternion.AngleAxis(degrees * s / share, Vector3.up) * t.rotation;
+                t.rotation = Quaternion.AngleAxis(degrees * s / totalShare, Vector3.up) * t.rotation;
             }
         }
 
@@ -366,8 +366,6 @@ namespace App.Game
             _animator.SetFloat(SpeedId, Mathf.Abs(velocity.x));
             _animator.SetBool(GroundedId, grounded);
             _animator.SetFloat(VerticalVelocityId, velocity.y);
-
-            if (_sittingParamPresent) _animator.SetBool(SittingId, _sitting);
 
             if (_sittingParamPresent) _animator.SetBool(SittingId, _sitting);
 

@@ -234,7 +234,7 @@ namespace App.Game
             }
 
             // 目標を頭の真正面に置く。
-            return _head.position + new Vector3(0f, 0f, -2f);
+            return _head.position + new Vector3(0f, 0f, -CursorDepth);
         }
     }
 }

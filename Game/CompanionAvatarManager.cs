@@ -13,7 +13,7 @@ namespace App.Game
     /// <summary>
     /// 複数アバター用の追加レーン管理。
     ///
-    /// メインのアバターは GameController が今まで通り持つ。その残りのレーンをここで面倒を見る。
+    /// メインのアバターは Bootstrap が今まで通り持つ。その残りのレーンをここで面倒を見る。
     /// ・レーンはアバター 1 体分（Rigidbody2D・コライダー・VRM ローダー・Animator・表情・プロップ）
     /// ・数の上限は設定の maxAvatars（メインを含む）
     /// </summary>
@@ -102,7 +102,7 @@ namespace App.Game
 
             var c = new Companion { Path = path };
 
-            // メインと同じ作り（GameController.EnsureAvatar）
+            // メインと同じ作り
             c.Root = new GameObject("Companion" + (++_serial));
             // Kept inactive while the components are added and configured, then turned on once the
             // player has its tuning and avatar root.
@@ -135,7 +135,7 @@ namespace App.Game
             // spawn slot.
             player.Teleport(SpawnPoint(_list.Count));
 
-            // VRM（GameController.LoadVrmAsync と同じ）
+            // VRM（Bootstrap.LoadVrmAsync と同じ）
             c.Loader = new VrmAvatarLoader(avatarRoot.transform, _settings.avatarHeightPx * _settings.avatarScale);
             c.Anim = new AvatarAnimator(_controller, _tuning != null ? _tuning.moveSpeed : 0f);
 

@@ -35,7 +35,7 @@ namespace App.Game
         }
 
         /// <summary>先行入力とコヨーテタイムの範囲内ならジャンプを消費して true。</summary>
-        public bool TryConsumeJump(in PlayerTuning t)
+        public bool TryConsumeJump(PlayerTuning t)
         {
             // A pending press expires once older than jumpBufferTime and gets dropped rather than
             // kept.

@@ -65,11 +65,11 @@ namespace App.Game
             set
             {
                 // Values outside 0.1 to 20 are clamped, and near-equal values are ignored.
-                var c = Mathf.Clamp(value, 0.1f, 20f);
-                if (Mathf.Approximately(c, _bodyScale)) return;
+                var clamped = Mathf.Clamp(value, 0.1f, 20f);
+                if (Mathf.Approximately(clamped, _bodyScale)) return;
                 // カプセル半高の増減分だけ位置を上下させ、床へのめり込みを防ぐ
                 float oldHalfH = CapsuleHalfHeight;
-                _bodyScale = c;
+                _bodyScale = clamped;
                 ApplyBodyScale();
                 if (_rb != null)
                 {
@@ -368,7 +368,7 @@ namespace App.Game
             v.x = Mathf.MoveTowards(v.x, targetVx, accel * dt);
 
             // ---- ジャンプ ----
-            if (_jump.TryConsumeJump(in _tuning))
+            if (_jump.TryConsumeJump(_tuning))
             {
                 v.y = _tuning.jumpVelocity;
             }
@@ -482,7 +482,7 @@ namespace App.Game
             return Mathf.Clamp(x, lo, hi);
         }
 
-        /// <summary>コライダーが潰れていないか確かめる（D-2）。X/Y 軸回転やスケール 0 だと 2D コライダーの大きさが 0 になる</summary>
+        /// <summary>コライダーが潰れていないか確かめる。X/Y 軸回転やスケール 0 だと 2D コライダーの大きさが 0 になる</summary>
         private void VerifyColliderIsUsable()
         {
             Bounds b = _capsule.bounds;
@@ -495,7 +495,7 @@ namespace App.Game
                 "2D コライダーが XY 平面から外れている可能性がある（Y/X 軸回転・scale 0）");
         }
 
-        /// <summary>床より下、または画面外に出たら <see cref="FellOutOfWorld"/> を通知する（kill zone、.plan.md §4.4.2）。</summary>
+        /// <summary>床より下、または画面外に出たら <see cref="FellOutOfWorld"/> を通知する（kill zone）。</summary>
         private void CheckKillZone()
         {
             Vector2 pos = _rb.position;

@@ -51,7 +51,7 @@ namespace App.Game
         public float maxFallSpeed = 25f;
 
         [Header("段差")]
-        [Tooltip("進行方向の壁がこの高さ以下なら乗り上げる (u)。0.12 u = 12px。\n§4.3.2 が輪郭を簡略化しない前提のため 8px (0.08u) 未満に下げないこと")]
+        [Tooltip("進行方向の壁がこの高さ以下なら乗り上げる (u)。0.12 u = 12px。\n輪郭を簡略化しない前提のため 8px (0.08u) 未満に下げないこと")]
         public float stepUpHeight = 0.12f;
 
         [Header("一方通行足場を降りる")]
@@ -69,7 +69,7 @@ namespace App.Game
         [Range(0.1f, 1f)]
         public float groundCheckWidthRatio = 0.9f;
 
-        [Header("kill zone（§4.4.2 / D-5）")]
+        [Header("kill zone")]
         [Tooltip("床からこの距離だけ下に落ちたら自動リスポーン (u)")]
         public float killZoneBelowFloor = 3f;
         /// <summary>

@@ -272,8 +272,8 @@ namespace App.Game
         /// </summary>
         private static float MeasureHeight(Vrm10Instance instance, out string how)
         {
-            Renderer[] sms = instance.GetComponentsInChildren<Renderer>(true);
-            float bakeH = MeasureByBake(sms, instance.transform, out _, out _);
+            Renderer[] renderers = instance.GetComponentsInChildren<Renderer>(true);
+            float bakeH = MeasureByBake(renderers, instance.transform, out _, out _);
             // Values outside 0.2–10 are rejected as implausible for a humanoid and fall through to
             // the coarser methods.
             if (bakeH > 0.2f && bakeH < 10f)
@@ -282,12 +282,12 @@ namespace App.Game
                 return bakeH;
             }
 
-            if (sms.Length > 0)
+            if (renderers.Length > 0)
             {
-                Bounds b = sms[0].bounds;
-                for (int i = 1; i < sms.Length; i++)
+                Bounds b = renderers[0].bounds;
+                for (int i = 1; i < renderers.Length; i++)
                 {
-                    b.Encapsulate(sms[i].bounds);
+                    b.Encapsulate(renderers[i].bounds);
                 }
 
                 if (b.size.y > 0.001f)
@@ -406,9 +406,9 @@ namespace App.Game
                             c.y + ((k & 2) == 0 ? -e.y : e.y),
                             c.z + ((k & 4) == 0 ? -e.z : e.z));
 
-                        Vector3 wp = toSpace.MultiplyPoint3x4(corner);
-                        if (wp.y < minY) minY = wp.y;
-                        if (wp.y > maxY) maxY = wp.y;
+                        Vector3 point = toSpace.MultiplyPoint3x4(corner);
+                        if (point.y < minY) minY = point.y;
+                        if (point.y > maxY) maxY = point.y;
                         hit = true;
                     }
                 }
