@@ -11,7 +11,7 @@ namespace App.Game
 {
     public sealed class AvatarInteraction : MonoBehaviour
     {
-        // 上から生やしたツールバー（DD-13）。
+        // 上から生やしたツールバー。
         // 押す＝その下に置く／押して引っ張る＝配置位置を決めてから置く。
         const float TbPad    = 8f;
         const float TbGrip   = 12f;
@@ -47,7 +47,7 @@ namespace App.Game
         AvatarAnimator _anim;
         AppSettings _settings;
 
-        // アバター選択（複数体 8.0）。気泡窓チャンネルの座標から掴んだ本人を解く（GetLocalPlayer 経由）
+        // アバター選択（複数体）。気泡窓チャンネルの座標から掴んだ本人を解く（GetLocalPlayer 経由）
         public Func<Vector2, PlayerController> AvatarPicker;
         PlayerController _grabPlayer;          // いま掴んでいる本人（メニューの対象も）
 
@@ -62,7 +62,7 @@ namespace App.Game
         List<PropChoice> _propChoices;
         List<PadChoice> _padChoices;
 
-        // 利用者の配置ブロック（DD-8）。掴んで動かす。ブロックが 1 つもなくても掴めるのはアバター
+        // 利用者の配置ブロック。掴んで動かす。ブロックが 1 つもなくても掴めるのはアバター
         public Func<Vector2, DesktopBlock> BlockPicker;
         public Func<Vector2, BlockKind, DesktopBlock> BlockAddRequested;
         public Action<DesktopBlock> BlockRemoveRequested;
@@ -79,7 +79,7 @@ namespace App.Game
 
         public Ui Current { get; private set; } = Ui.None;
 
-        /// <summary>なにかのドラッグ中。コンポジタが押し下げ／スリープ遷移を抑える（DD-8）。</summary>
+        /// <summary>なにかのドラッグ中。コンポジタが押し下げ／スリープ遷移を抑える。</summary>
         public bool IsDragging { get; private set; }
 
         /// <summary>強制クリックスルーを掴んでいるか（ドラッグ中〜UI 表示中。Composition Root が被覆窓へ昇格するか見る）。</summary>
@@ -108,7 +108,7 @@ namespace App.Game
         /// <summary>表示の大きさの変更。Composition Root が本人へ当てて保存する。</summary>
         public event Action<float> AvatarScaleChanged;
 
-        /// <summary>髪・目まわりの変更（こまめな点滅 / カーソルを見る）。Composition Root が顔の友へ繋ぐ。</summary>
+        /// <summary>髪・目まわりの変更（こまめな点滅 / カーソルを見る）。Composition Root が顔（AvatarExpression）へ繋ぐ。</summary>
         public event Action FaceSettingsChanged;
 
         public void Setup(ScreenMapper mapper, OverlayWindowService overlay,
@@ -216,7 +216,7 @@ namespace App.Game
                         _swallowUntilUp = true;
                         return;
                     }
-                    // ツールバー（一番手前）→ ブロック → アバターの順に当てる（DD-13）
+                    // ツールバー（一番手前）→ ブロック → アバターの順に当てる
                     if (HandleToolbarDown(_mapper.ToGui(ev.X, ev.Y), world)) return;
                     DesktopBlock block = BlockPicker?.Invoke(world);
                     if (block != null)
@@ -227,8 +227,8 @@ namespace App.Game
                         _grabOffset = block.WorldPosition - world;
                         return;
                     }
-                    // 望むときだけ掴む。当たり判定は気泡窓チャンネルの問い合わせ（DD-10）
-                    // 複数体（8.0）では当たり判定（ブリッジ）は立っているチャンネルの「和集合」だから、
+                    // 望むときだけ掴む。当たり判定は気泡窓チャンネルの問い合わせ
+                    // 複数体では当たり判定（ブリッジ）は立っているチャンネルの「和集合」だから、
                     // 当たりを許すのが自分のチャンネルか、当たった座標の本人で引く（自前の bbox の当たりを持たない）
                     if (!_grabAllowed || _player == null) return;
                     PlayerController picked = PickAvatar(world);
@@ -316,7 +316,7 @@ namespace App.Game
 
         void Release()
         {
-            // 上から生やしたツールバーを抜いて離した（DD-13。引き抜いて底へ置いた＝そこに固定）
+            // 上から生やしたツールバーを抜いて離した（引き抜いて底へ置いた＝そこに固定）
             if (_toolbarDragging)
             {
                 // A toolbar drag set IsDragging and captured the mouse as soon as it was pressed,
@@ -346,10 +346,10 @@ namespace App.Game
             // Only a drag took capture and pushed force here, so a plain click returns before
             // ReleaseMouse and PopForce. Both grab targets are still cleared above, so the next
             // press starts clean.
-            if (!wasDragging) return; // クリック（ドラッグなし）は何もしない（DD-4B）
+            if (!wasDragging) return; // クリック（ドラッグなし）は何もしない
 
             _messages.ReleaseMouse();
-            if (block != null) BlockMoved?.Invoke(block);          // 土台へ再結線（DD-12）
+            if (block != null) BlockMoved?.Invoke(block);          // 土台へ再結線
             else grab?.EndGrab();
 
             PopForce();
@@ -395,7 +395,7 @@ namespace App.Game
 
         void OnDisable()
         {
-            // 無効で戻っても掴みっぱなしを残さない（コードレビュー #6）。
+            // 無効で戻っても掴みっぱなしを残さない。
             // OnDisable は Awake で寝かせたときも呼ばれる（まだ Setup 前）＝ そこでは何も触らない。
             if (_forced)
             {
@@ -406,13 +406,13 @@ namespace App.Game
             _swallowUntilUp = false;
 
             // ドラッグ中に外れたら、キャプチャを離して掴みを解く（プロセス終了でも実行される）
-            bool wasDragging = _toolbarDragging;
+            bool wasToolbarDragging = _toolbarDragging;
             _toolbarDragging = false;
             if (IsDragging)
             {
                 IsDragging = false;
                 _messages?.ReleaseMouse();
-                PlayerController grab = wasDragging || _grabBlock != null ? null : GrabbedPlayer;
+                PlayerController grab = wasToolbarDragging || _grabBlock != null ? null : GrabbedPlayer;
                 _grabPlayer = null;
                 _grabBlock = null;
                 if (grab != null) grab.EndGrab();
@@ -436,7 +436,7 @@ namespace App.Game
             else if (Current == Ui.Settings) DrawSettings();
         }
 
-        static GUIStyle _item, _title, _note, _title2;
+        static GUIStyle _item, _title, _note, _heading;
 
         const int MenuW = 212;
         const int MenuItemH = 30;
@@ -500,7 +500,7 @@ namespace App.Game
 
         Vector2 _pressWorld;
         bool _pressed;
-        Vector2 _grabOffset;              // 掴んだ瞬間の「なりたい場所 − 掴んだ座標」（DD-8）
+        Vector2 _grabOffset;              // 掴んだ瞬間の「なりたい場所 − 掴んだ座標」
 
         bool MenuItem(int index, string label)
         {
@@ -724,13 +724,13 @@ namespace App.Game
             }
             y += 32f;
 
-            GUI.Label(new Rect(x, y, w, 18f), "しぐさの種類", _title2);
+            GUI.Label(new Rect(x, y, w, 18f), "しぐさの種類", _heading);
             y += 20f;
 
             GUI.Label(new Rect(x, y, w, 18f), "チェックを入れる（または ▶）と、その場で再生して確かめられます", _note);
             y += 22f;
 
-            // しぐさごとの有効／無効とプレビュー（DD-17）
+            // しぐさごとの有効／無効とプレビュー
             float listH = r.yMax - 70f - y;
             var listRect = new Rect(x, y, w, listH);
             var content = new Rect(0f, 0f, w - 20f, IdleFidgetDirector.Table.Length * 26f + 4f);
@@ -775,7 +775,7 @@ namespace App.Game
             if (!info.Valid || string.IsNullOrEmpty(info.VrmFileName)) return y;
 
             GUI.Label(new Rect(x, y, w, 20f), "このキャラクター: " + info.VrmFileName
-                + (info.IsMain ? "（メイン）" : ""), _title2 ?? _note);
+                + (info.IsMain ? "（メイン）" : ""), _heading ?? _note);
             y += 24f;
 
             // ---- 小道具（カタログ＝モデル別。ポーズで持つ／気泡側が検出して実体化する）----
@@ -827,7 +827,7 @@ namespace App.Game
         float PreviewYaw()
         {
             // 90 is used when there is no player.
-            return _player != null ? _player.AvatarYaw : 90f;
+            return _player != null ? _player.AvatarYaw : IdleFidgetDirector.YawRight;
         }
 
         void Apply()
@@ -836,7 +836,7 @@ namespace App.Game
             SettingsChanged?.Invoke();
         }
 
-        // ---- ツールバー（上から生やしたドロッガー。DD-13）----
+        // ---- ツールバー（上から生やしたドロッガー）----
 
         public struct AvatarUiInfo
         {
@@ -957,7 +957,7 @@ namespace App.Game
             return true;
         }
 
-        /// <summary>押した位置の真下へブロックを置いて、そのまま掴む。押したその下に置くと少しすき間（DD-13）。</summary>
+        /// <summary>押した位置の真下へブロックを置いて、そのまま掴む。押したその下に置くと少しすき間。</summary>
         void BeginPlacing(BlockKind kind, Rect bar, Vector2 gui, Vector2 world)
         {
             if (BlockAddRequested == null) return;
@@ -1110,7 +1110,7 @@ namespace App.Game
                 normal = { textColor = Color.white },
             };
 
-            _title2 = new GUIStyle(GUI.skin.label)
+            _heading = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 14,
                 fontStyle = FontStyle.Bold,
@@ -1138,7 +1138,7 @@ namespace App.Game
         {
             _menuItems.Clear();
 
-            // ブロック上の右クリック＝そのブロックのメニュー（消すのは 1 つだけ・DD-9）
+            // ブロック上の右クリック＝そのブロックのメニュー（消すのは 1 つだけ）
             if (_menuBlock != null)
                 _menuItems.Add(("このブロックを消す", RemoveMenuBlock));
 

@@ -55,22 +55,22 @@ namespace App.Game
             _up = _down = false;
         }
 
-        public void Tick(in Input g)
+        public void Tick(in Input input)
         {
-            bool pu = Held(g.MoveY, _up, +1f);
-            bool pd = Held(g.MoveY, _down, -1f);
+            bool upHeld = Held(input.MoveY, _up, +1f);
+            bool downHeld = Held(input.MoveY, _down, -1f);
             // Only the press edge acts, so holding down moves Front to Sit once, not every tick.
-            bool up   = pu && !_up;
-            bool down = pd && !_down;
+            bool up   = upHeld && !_up;
+            bool down = downHeld && !_down;
             // Held state is updated before the early return, so a direction held through a jump
             // does not fire on landing.
-            _up = pu;
-            _down = pd;
+            _up = upHeld;
+            _down = downHeld;
 
             Pose prev = Current;
             // Any of these overrides up/down taps and forces Side; a tap on the same tick is
             // consumed and lost.
-            if (!g.Grounded || g.StanceOn || g.Grabbed || Mathf.Abs(g.MoveX) > MoveEpsilon || g.JumpDown)
+            if (!input.Grounded || input.StanceOn || input.Grabbed || Mathf.Abs(input.MoveX) > MoveEpsilon || input.JumpDown)
             {
                 Current = Pose.Side;
                 Changed = Current != prev;
@@ -93,11 +93,11 @@ namespace App.Game
         /// it falls to 0.35 or below, so a stick resting near 0.5 does not retrigger. Example: 0.7
         /// presses, 0.5 still held, 0.3 releases.
         /// </summary>
-        private static bool Held(float axis, bool was, float sign)
+        private static bool Held(float axis, bool wasHeld, float sign)
         {
             // Flipping by sign lets one threshold test serve both up and down.
             float v = axis * sign;
-            return was ? v > ReleaseThreshold : v > PressThreshold;
+            return wasHeld ? v > ReleaseThreshold : v > PressThreshold;
         }
     }
 }

@@ -198,8 +198,8 @@ namespace App.Game
         /// </summary>
         int _pending = -1;
 
-        public bool//現在再生中かどうか、
-            Active
+        /// <summary>現在再生中かどうか。</summary>
+        public bool Active
         { get; private set; }
         /// <summary>左右反転して再生するかどうか。</summary>
         public bool Mirror
@@ -615,7 +615,7 @@ namespace App.Game
             // C# % keeps the sign of the dividend, so the result lies in (-360, 360) before
             // folding. Example: from 350 to 10 gives -340, which folds to 20.
             float a = (to - from) % 360f;
-            if (a > YawFront) a -= 360f;
+            if (a > 180f) a -= 360f;
             if (a < -180f) a += 360f;
             return a;
         }

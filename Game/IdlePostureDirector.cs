@@ -46,7 +46,8 @@ namespace App.Game
         readonly System.Random _rng;
         readonly bool[] _entryEnabled;
         /// <summary>
-        /// Never read here. Select is declared in the other part of this partial class.
+        /// The last two picks, newest first. Select, in the other part of this partial class,
+        /// reads and updates them.
         /// </summary>
         readonly int[] _recent = new[] { -1, -1 };
 
@@ -98,10 +99,10 @@ namespace App.Game
             // is not overwritten.
             if (Enabled && _now >= _nextAt && Pending == Index)
             {
-                int j = Select();
-                if (j >= 0)
+                int next = Select();
+                if (next >= 0)
                 {
-                    Pending = j;
+                    Pending = next;
                 }
                 else
                 {
