@@ -30,7 +30,7 @@ namespace App.Game.Arrows
             public Vector3 Stuck;      // 刺さったときの位置
             public Vector3 Position;
             public GameObject Go;
-            public float Missing;
+            public float MissingSeconds;
         }
 
         readonly PropLoader _loader = new PropLoader();
@@ -134,13 +134,13 @@ namespace App.Game.Arrows
                 bool shown = w >= 0;
                 if (shown)
                 {
-                    a.Missing = 0f;
+                    a.MissingSeconds = 0f;
                     var b = windows[w].Bounds;
                     Vector2 shift = _screen.ToWorld(b.Left, b.Top) - _screen.ToWorld(a.Left, a.Top);
                     a.Position = a.Stuck + (Vector3)shift;
                     if (a.Go != null) a.Go.transform.position = a.Position;
                 }
-                else if ((a.Missing += dt) >= GraceSeconds)
+                else if ((a.MissingSeconds += dt) >= GraceSeconds)
                 {
                     Remove(i);
                     continue;

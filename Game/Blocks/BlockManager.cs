@@ -54,7 +54,7 @@ namespace App.Game.Blocks
         /// Pixels become world units at 100 px per unit. For example, 64 px gives 0.64, 300 px
         /// clamps to 256 and gives 2.56, and missing settings fall back to 64 px.
         /// </summary>
-        float UnitWorld => Mathf.Clamp(_settings?.blockSizePx ?? 64, 16, 256)
+        float UnitWorld => Mathf.Clamp(_settings?.blockSizePx ?? 64, AppSettings.MinBlockSizePx, AppSettings.MaxBlockSizePx)
                            / 100f;
 
         // 座標系が動いたあと（ピッチ・オフセットの再調整）に置き場を貼り直す

@@ -35,16 +35,16 @@ namespace App.Game.Effects
             float shortSpike = Mathf.Clamp(shortSpikeRatio, 0.05f, 1f);
             // There are two rim vertices per spike (tip, then notch) plus the centre at index 0.
             // Eight spikes give 17 vertices and 16 triangles.
-            int vertexCount = n * 2;
-            var vs = new Vector3[vertexCount + 1];
+            int rimVertexCount = n * 2;
+            var vs = new Vector3[rimVertexCount + 1];
             // 先端（奇数番）は交互に長い棒と短い棒、間へのくぼみ（偶数番）は一律。
             void Put(int index, float angle, float radius)
             {
                 vs[index] = new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, 0f);
             }
-            var ns = new Vector3[vertexCount + 1];
-            var uvs = new Vector2[vertexCount + 1];
-            var ts = new int[vertexCount * 3];
+            var ns = new Vector3[rimVertexCount + 1];
+            var uvs = new Vector2[rimVertexCount + 1];
+            var ts = new int[rimVertexCount * 3];
             float step = Mathf.PI * 2f / n;
             vs[0] = Vector3.zero;
             for (int i = 0; i < n; i++)
@@ -53,19 +53,19 @@ namespace App.Game.Effects
                 Put(i * 2 + 1, Mathf.PI * 0.5f + i * step, tipR);
                 Put(i * 2 + 2, Mathf.PI * 0.5f + (i + 0.5f) * step, inner);
             }
-            for (int i = 0; i <= vertexCount; i++)
+            for (int i = 0; i <= rimVertexCount; i++)
             {
                 ns[i] = new Vector3(0f, 0f, -1f);
                 // This maps the unit circle onto the 0–1 UV square, with the centre at 0.5, 0.5.
                 uvs[i] = new Vector2(vs[i].x * 0.5f + 0.5f, vs[i].y * 0.5f + 0.5f);
             }
-            for (int i = 0; i < vertexCount; i++)
+            for (int i = 0; i < rimVertexCount; i++)
             {
                 int ti = i * 3;
                 ts[ti + 0] = 0;
                 // The last triangle wraps back to vertex 1. The order is clockwise as seen from
                 // -Z, so the front face matches the -Z normals.
-                ts[ti + 1] = ((i + 1) % vertexCount) + 1;
+                ts[ti + 1] = ((i + 1) % rimVertexCount) + 1;
                 ts[ti + 2] = i + 1;
             }
             var m = new Mesh();

@@ -255,9 +255,7 @@ namespace App.Game.Settings
                 avatarScale = 1f;
             }
 
-            // Same bounds as MinFidgetDelay and MaxFidgetDelay, written out as literals. Change
-            // both together.
-            if(fidgetDelaySeconds < 0.5f || fidgetDelaySeconds > 120f)
+            if(fidgetDelaySeconds < MinFidgetDelay || fidgetDelaySeconds > MaxFidgetDelay)
             {
                 fidgetDelaySeconds = 3f;
             }
@@ -314,14 +312,14 @@ namespace App.Game.Settings
                 blockSizePx = 64;
             }
 
-            // 128 matches MaxStuckArrowLimit. Out-of-range values become 24.
-            if(maxStuckArrows < 1 || maxStuckArrows > 128)
+            // Out-of-range values become 24.
+            if(maxStuckArrows < 1 || maxStuckArrows > MaxStuckArrowLimit)
             {
                 maxStuckArrows = 24;
             }
 
-            // 0 is allowed and keeps sparks off. The upper bound matches MaxHitSparkSeconds.
-            if(hitSparkSeconds < 0f || hitSparkSeconds > 5f)
+            // 0 is allowed and keeps sparks off.
+            if(hitSparkSeconds < 0f || hitSparkSeconds > MaxHitSparkSeconds)
             {
                 hitSparkSeconds = 1f;
             }

@@ -65,7 +65,7 @@ namespace App.Game.Slash
         /// Returns the first window in list order that the blade crosses for at least minCrossPx; a
         /// later window that overlaps it is never considered.
         /// </summary>
-        public static bool TryBind(
+        public static bool TryFindCrossedWindow(
             IReadOnlyList<WindowRect> windows,
             Vector2 a, Vector2 b, int minCrossPx,
             out System.IntPtr hwnd, out RectI bounds, out float crossPx)

@@ -82,7 +82,7 @@ namespace App.Game.Slash
             var a = new Vector2(g.X, g.Y);
             var b = new Vector2(t.X, t.Y);
 
-            if (!SlashGeometry.TryBind(windows, a, b, SlashGeometry.DefaultMinCrossPx,
+            if (!SlashGeometry.TryFindCrossedWindow(windows, a, b, SlashGeometry.DefaultMinCrossPx,
                     out var hwnd, out var bounds, out var cross))
             {
                 return false;
@@ -125,7 +125,7 @@ namespace App.Game.Slash
                 $"刀身が横切った長さ {cross:F0}px / 落ちる側 {fallingRatio:P0}");
             return true;
         }
-        Cut Build(IntPtr hwnd, in RectI bounds, byte[] bgra, Vector2 normalS)
+        Cut Build(IntPtr hwnd, in RectI bounds, byte[] bgra, Vector2 normalScreen)
         {
             var shader = Shader.Find("VRM10/MToon10");
             if (shader == null)
@@ -173,8 +173,8 @@ namespace App.Game.Slash
             // converts a pixel offset into a world vector (9 px along the normal plus 7 px down).
             Vector2 worldZero = _screen.ToWorld(0f, 0f);
             var offset = (Vector3)(_screen.ToWorld(
-                                            normalS.x * SlideNormalPx,
-                                            normalS.y * SlideNormalPx + SlideDownPx)
+                                            normalScreen.x * SlideNormalPx,
+                                            normalScreen.y * SlideNormalPx + SlideDownPx)
                                       - worldZero);
 
             return new Cut
