@@ -81,19 +81,19 @@ namespace App.Game
                 foreach (var pl in Geometry.TopPolylines)
                     for (int i = 0; i + 1 < pl.Points.Count; i++)
                     {
-                        var a = Screen.ToWorld(pl.Points[i].X, pl.Points[i].Y);
-                        var c = Screen.ToWorld(pl.Points[i + 1].X, pl.Points[i + 1].Y);
-                        GL.Vertex3(a.x, a.y, 0f);
-                        GL.Vertex3(c.x, c.y, 0f);
+                        var p0 = Screen.ToWorld(pl.Points[i].X, pl.Points[i].Y);
+                        var p1 = Screen.ToWorld(pl.Points[i + 1].X, pl.Points[i + 1].Y);
+                        GL.Vertex3(p0.x, p0.y, 0f);
+                        GL.Vertex3(p1.x, p1.y, 0f);
                     }
 
                 GL.Color(WallColor);
                 foreach (var s in Geometry.WallEdges)
                 {
-                    var a = Screen.ToWorld(s.A.X, s.A.Y);
-                    var c = Screen.ToWorld(s.B.X, s.B.Y);
-                    GL.Vertex3(a.x, a.y, 0f);
-                    GL.Vertex3(c.x, c.y, 0f);
+                    var p0 = Screen.ToWorld(s.A.X, s.A.Y);
+                    var p1 = Screen.ToWorld(s.B.X, s.B.Y);
+                    GL.Vertex3(p0.x, p0.y, 0f);
+                    GL.Vertex3(p1.x, p1.y, 0f);
                 }
             }
 

@@ -3,7 +3,7 @@ using System;
 namespace App.Game
 {
     /// <summary>
-    /// pads の値。省略は本体向けと子画面のデフォルト、明示は個体指定。
+    /// pad の値。省略は本体向けと子画面のデフォルト、明示は個体指定。
     /// </summary>
     public static class PadAssignment
     {
@@ -26,7 +26,7 @@ namespace App.Game
         }
 
         /// <summary>
-        /// isMain は pads 省略時の既定を決める（本体は Auto、子画面は None）。
+        /// isMain は pad 省略時の既定を決める（本体は Auto、子画面は None）。
         /// 明示されていれば isMain に関係なく書かれた値を解釈する。
         /// </summary>
         public static Resolved Resolve(string padValue, bool isMain)

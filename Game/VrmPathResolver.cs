@@ -64,16 +64,16 @@ namespace App.Game
             // i starts at 1 because argv[0] is the executable.
             for (int i = 1; i < argv.Count; i++)
             {
-                string a = argv[i];
+                string arg = argv[i];
 
-                if (string.IsNullOrWhiteSpace(a))
+                if (string.IsNullOrWhiteSpace(arg))
                 {
                     // A blank argument ends a pending option, so the next token is not swallowed.
                     nextIsValue = false;
                     continue;
                 }
 
-                if (a.StartsWith("-", StringComparison.Ordinal))
+                if (arg.StartsWith("-", StringComparison.Ordinal))
                 {
                     // Any option is assumed to take a value; a bare flag followed by a .vrm path
                     // hides that path.
@@ -89,9 +89,9 @@ namespace App.Game
                 }
 
                 // The first matching argument wins; its existence is checked later in Resolve.
-                if (a.EndsWith(".vrm", StringComparison.OrdinalIgnoreCase))
+                if (arg.EndsWith(".vrm", StringComparison.OrdinalIgnoreCase))
                 {
-                    return a;
+                    return arg;
                 }
             }
 
@@ -118,13 +118,13 @@ namespace App.Game
             // told apart from no setting at all.
             source = haveConfigured ? Source.ExeDirBecauseMissing : Source.ExeDirBecauseUnset;
 
-            string exePath = Choose(listExeDirVrm != null ? listExeDirVrm.Invoke() : null);
-            if (exePath == null)
+            string exeDirVrmPath = Choose(listExeDirVrm != null ? listExeDirVrm.Invoke() : null);
+            if (exeDirVrmPath == null)
             {
                 source = Source.NotFound;
             }
 
-            return exePath;
+            return exeDirVrmPath;
         }
 
         /// <summary>
