@@ -1,6 +1,4 @@
-// Scripts/Services/Input/GamepadHub.cs
-//
-// 複数パッドの合成（架構設計 4.2）。役割は2つ:
+// 複数パッドの合成。役割は2つ:
 //   1) 既定のパッドを選ぶ = 接続順そのもの
 //   2) 選ばれたパッド1台から論理パッド状態を作る
 //
@@ -353,9 +351,9 @@ namespace App.Infrastructure.Input
             if (s.Buttons != 0 || s.Hat >= 0) { return true; }
             // A stick counts as input only past 0.3, a higher bar than the default dead zone, so
             // stick drift alone does not switch pads.
-            const float reserve = 0.3f;
-            return Mathf.Abs(s.LeftX) > reserve || Mathf.Abs(s.LeftY) > reserve ||
-                   Mathf.Abs(s.RightX) > reserve || Mathf.Abs(s.RightY) > reserve;
+            const float stickThreshold = 0.3f;
+            return Mathf.Abs(s.LeftX) > stickThreshold || Mathf.Abs(s.LeftY) > stickThreshold ||
+                   Mathf.Abs(s.RightX) > stickThreshold || Mathf.Abs(s.RightY) > stickThreshold;
         }
 
         private void PruneDisconnected()

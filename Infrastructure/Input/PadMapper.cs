@@ -1,6 +1,4 @@
-// Scripts/Services/Input/PadMapper.cs
-//
-// 生ボタン番号から論理ボタンへの変換（架構設計 6.9）。
+// 生ボタン番号から論理ボタンへの変換。
 
 using UnityEngine;
 
@@ -27,12 +25,12 @@ namespace App.Infrastructure.Input
 
             var table = mapping ?? PadMapping.Fallback;
             uint bits = 0;
-            LogicalButton?[] bm = table.Buttons;
+            LogicalButton?[] buttonMap = table.Buttons;
             // Raw buttons past the end of the table are ignored.
-            for (int i = 0; i < bm.Length; i++)
+            for (int i = 0; i < buttonMap.Length; i++)
             {
                 if (!raw.IsPressed(i)) { continue; }
-                LogicalButton? lb = bm[i];
+                LogicalButton? lb = buttonMap[i];
                 if (lb.HasValue) { bits |= 1u << (int)lb.Value; }
             }
             // 十文字も合わせて拾う（機種によって HID でボタン扱いのことがある）。

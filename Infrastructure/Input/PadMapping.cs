@@ -1,6 +1,4 @@
-// Scripts/Services/Input/PadMapping.cs
-//
-// 生ボタン番号から論理ボタンへの変換表（架構設計 6.9 の「調査用の品質」の実装）。
+// 生ボタン番号から論理ボタンへの変換表（「調査用の品質」の実装）。
 //
 // 補正表は Resources/PadMappings の JSON を読む（PadMappingDb、下記）。
 

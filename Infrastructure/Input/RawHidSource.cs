@@ -248,12 +248,12 @@ namespace App.Infrastructure.Input
 
             // バリュー能力
             var values = new NativeMethods.HIDP_VALUE_CAPS[Math.Max((int)caps.NumberInputValueCaps, 1)];
-            ushort n = caps.NumberInputValueCaps;
-            if (NativeMethods.HidP_GetValueCaps(NativeMethods.HidP_Input, values, ref n, _preparsed) != NativeMethods.HIDP_STATUS_SUCCESS)
+            ushort valueCapCount = caps.NumberInputValueCaps;
+            if (NativeMethods.HidP_GetValueCaps(NativeMethods.HidP_Input, values, ref valueCapCount, _preparsed) != NativeMethods.HIDP_STATUS_SUCCESS)
                 return false;
 
             var byUsage = new Dictionary<UInt16, AxisCap>();
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < valueCapCount; i++)
             {
                 var v = values[i];
                 if (v.UsagePage != UsagePageGenericDesktop) continue;
@@ -282,10 +282,10 @@ namespace App.Infrastructure.Input
 
             // ボタン数はButtonCapsから取る
             var btns = new NativeMethods.HIDP_BUTTON_CAPS[Math.Max((int)caps.NumberInputButtonCaps, 1)];
-            ushort bn = caps.NumberInputButtonCaps;
-            if (NativeMethods.HidP_GetButtonCaps(NativeMethods.HidP_Input, btns, ref bn, _preparsed) == NativeMethods.HIDP_STATUS_SUCCESS)
+            ushort buttonCapCount = caps.NumberInputButtonCaps;
+            if (NativeMethods.HidP_GetButtonCaps(NativeMethods.HidP_Input, btns, ref buttonCapCount, _preparsed) == NativeMethods.HIDP_STATUS_SUCCESS)
             {
-                for (int i = 0; i < bn; i++)
+                for (int i = 0; i < buttonCapCount; i++)
                 {
                     var b = btns[i];
                     if (b.UsagePage != NativeMethods.HID_USAGE_PAGE_BUTTON) continue;
@@ -323,18 +323,18 @@ namespace App.Infrastructure.Input
             _buttons = 0;
         }
 
-        private void Decode(byte[] report, int n, ushort[] usageList)
+        private void Decode(byte[] report, int reportLength, ushort[] usageList)
         {
-            _lx = ReadAxis(in _capX, report, n);
+            _lx = ReadAxis(in _capX, report, reportLength);
             // HID Y grows downward.
-            _ly = -ReadAxis(in _capY, report, n);   // 上を正にするため反転
-            _rx = ReadAxis(in _capRightX, report, n);
-            _ry = -ReadAxis(in _capRightY, report, n);
+            _ly = -ReadAxis(in _capY, report, reportLength);   // 上を正にするため反転
+            _rx = ReadAxis(in _capRightX, report, reportLength);
+            _ry = -ReadAxis(in _capRightY, report, reportLength);
 
             int hat = -1;
             if (_capHat.Present
                 && NativeMethods.HidP_GetUsageValue(NativeMethods.HidP_Input, UsagePageGenericDesktop, 0, UsageHatswitch,
-                       out uint hv, _preparsed, report, n) == NativeMethods.HIDP_STATUS_SUCCESS)
+                       out uint hv, _preparsed, report, reportLength) == NativeMethods.HIDP_STATUS_SUCCESS)
             {
                 long raw = hv;
                 // Values outside the logical range are the hat's null state and map to neutral
@@ -348,7 +348,7 @@ namespace App.Infrastructure.Input
             uint b = 0;
             uint len = (uint)usageList.Length;
             if (NativeMethods.HidP_GetUsages(NativeMethods.HidP_Input, NativeMethods.HID_USAGE_PAGE_BUTTON, 0,
-                    usageList, ref len, _preparsed, report, n) == NativeMethods.HIDP_STATUS_SUCCESS)
+                    usageList, ref len, _preparsed, report, reportLength) == NativeMethods.HIDP_STATUS_SUCCESS)
             {
                 for (int i = 0; i < len; i++)
                 {
@@ -360,11 +360,11 @@ namespace App.Infrastructure.Input
             _buttons = b;
         }
 
-        private float ReadAxis(in AxisCap cap, byte[] report, int n)
+        private float ReadAxis(in AxisCap cap, byte[] report, int reportLength)
         {
             if (!cap.Present) return 0f;
             var st = NativeMethods.HidP_GetUsageValue(NativeMethods.HidP_Input, UsagePageGenericDesktop, 0, cap.Usage,
-                        out uint raw, _preparsed, report, n);
+                        out uint raw, _preparsed, report, reportLength);
             if (st != NativeMethods.HIDP_STATUS_SUCCESS) return 0f;
             return cap.Normalize(raw);
         }
