@@ -43,7 +43,7 @@ namespace App.Infrastructure.Win32
             var st = new Stats();
             lock (_all)
             {
-                TopLevelWindows();
+                CollectTopLevelWindows();
                 st.Total = _all.Count;
                 foreach (var h in _all)
                 {
@@ -116,7 +116,7 @@ namespace App.Infrastructure.Win32
         }
 
         /// <summary>EnumWindows の結果（Z 順）を _all に入れる。呼び側で _all をロックする。</summary>
-        static void TopLevelWindows()
+        static void CollectTopLevelWindows()
         {
             _all.Clear();
             NativeMethods.EnumWindows(_collect, IntPtr.Zero);
@@ -128,7 +128,7 @@ namespace App.Infrastructure.Win32
             uint me = NativeMethods.GetCurrentProcessId();
             lock (_all)
             {
-                TopLevelWindows();
+                CollectTopLevelWindows();
                 foreach (var h in _all)
                 {
                     NativeMethods.GetWindowThreadProcessId(h, out uint pid);

@@ -83,10 +83,10 @@ namespace App.Infrastructure.Win32
                     int id = (int)wParam;
                     if (id >= 1 && id <= HotkeyCommands.Length) _commands.Enqueue(HotkeyCommands[id - 1]);
                     break;
-                case WM_LBUTTONDOWN: Mouse(MouseEventKind.LeftDown, lParam); break;
-                case WM_LBUTTONUP: Mouse(MouseEventKind.LeftUp, lParam); break;
-                case WM_RBUTTONDOWN: Mouse(MouseEventKind.RightDown, lParam); break;
-                case WM_RBUTTONUP: Mouse(MouseEventKind.RightUp, lParam); break;
+                case WM_LBUTTONDOWN: EnqueueMouse(MouseEventKind.LeftDown, lParam); break;
+                case WM_LBUTTONUP: EnqueueMouse(MouseEventKind.LeftUp, lParam); break;
+                case WM_RBUTTONDOWN: EnqueueMouse(MouseEventKind.RightDown, lParam); break;
+                case WM_RBUTTONUP: EnqueueMouse(MouseEventKind.RightUp, lParam); break;
                 case WM_SETTINGCHANGE:
                 case WM_DISPLAYCHANGE:
                 case WM_DPICHANGED:
@@ -96,7 +96,7 @@ namespace App.Infrastructure.Win32
             return NativeMethods.CallWindowProcW(_oldProc, hwnd, msg, wParam, lParam);
         }
 
-        void Mouse(MouseEventKind kind, IntPtr lParam)
+        void EnqueueMouse(MouseEventKind kind, IntPtr lParam)
         {
             // lParam はクライアント座標（符号付き 16 ビット × 2）
             long l = lParam.ToInt64();
